@@ -1,0 +1,4 @@
+namespace ALMERO.Veri;
+
+/// <summary>Genel aramanın tek satırı.</summary>
+public sealed record AramaSonucu(long Id, string Ad, string Ek);
