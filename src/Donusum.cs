@@ -100,7 +100,7 @@ public static class Cevir
     }
 
     /// <summary>PHP'nin `(bool)` dönüşümü: `""`, `"0"`, `0`, `false`, `0.0`, boş dizi ve `null` yanlışa düşer.</summary>
-    public static bool Bool(object? d) => d switch
+    public static bool Bool(this object? d) => d switch
     {
         bool b => b,
         string s => s.Length > 0 && s != "0",
@@ -115,16 +115,16 @@ public static class Cevir
         _ => true,
     };
 
-    public static bool Bos(object? d) => !Bool(d);
+    public static bool Bos(this object? d) => !Bool(d);
 
     /// <summary>null, DBNull ya da boş dizge mi.</summary>
-    public static bool NullVeyaBos(object? d) => d is null or System.DBNull or "";
+    public static bool NullVeyaBos(this object? d) => d is null or System.DBNull or "";
 
     /// <summary>
     /// PHP'nin `(int)` dönüşümü: sayıyı sıkıştırır, dizgeden başındaki sayıyı
     /// alır (`"2026abc"` → 2026), tanınmayan türü önce dizgeye çevirir.
     /// </summary>
-    public static long Tam(object? d)
+    public static long Tam(this object? d)
     {
         if (d is null or System.DBNull) return 0;
         switch (d)
@@ -176,7 +176,7 @@ public static class Cevir
         return double.TryParse(onek, System.Globalization.NumberStyles.Float, Inv, out var d) ? DoubleTam(d) : 0;
     }
 
-    public static decimal Ondalik(object? d) => d switch
+    public static decimal Ondalik(this object? d) => d switch
     {
         decimal m => m,
         double x => DoubleOndalik(x),
@@ -241,9 +241,9 @@ public static class Cevir
     internal static bool ListeMi(object? d) => d is System.Collections.IEnumerable && d is not string and not byte[] and not Kayit and not System.Collections.IDictionary;
 
     /// <summary>null/DBNull/boş dizge ⇒ null, yoksa sayıya çevrilmiş hali.</summary>
-    public static long? TamVeyaNull(object? d) => NullVeyaBos(d) ? null : Tam(d);
+    public static long? TamVeyaNull(this object? d) => NullVeyaBos(d) ? null : Tam(d);
 
-    public static decimal? OndalikVeyaNull(object? d) => NullVeyaBos(d) ? null : Ondalik(d);
+    public static decimal? OndalikVeyaNull(this object? d) => NullVeyaBos(d) ? null : Ondalik(d);
 
     public static string? MetinVeyaNull(object? d) => d is null or System.DBNull ? null : Metin(d);
 
@@ -251,7 +251,7 @@ public static class Cevir
     /// PHP'nin dize dönüşümü. Tam sayı tam kalır (<c>2026 + 1</c> → <c>"2027"</c>),
     /// ondalık sayı gereksiz sıfırları olmadan yazılır, tarih ISO biçiminde döner.
     /// </summary>
-    public static string Metin(object? d) => d switch
+    public static string Metin(this object? d) => d switch
     {
         null or System.DBNull => "",
         string s => s,
@@ -308,7 +308,7 @@ public static class Cevir
     // ─── Tarih ────────────────────────────────────────────────────────────
 
     /// <summary>Okunan sütunun türüne göre çözümler; geçersizse boş.</summary>
-    public static System.DateTime? Tarih(object? d) => d switch
+    public static System.DateTime? Tarih(this object? d) => d switch
     {
         null or System.DBNull => null,
         System.DateTime t => t,
