@@ -108,7 +108,7 @@ public static class Cevir
         float x => x != 0,
         decimal x => x != 0,
         sbyte or byte or short or ushort or int or uint or long or ulong => Convert.ToDecimal(d, Inv) != 0,
-        System.DBNull => false,
+        null or System.DBNull => false,
         System.Collections.ICollection c => c.Count > 0,
         // Programcı sınıfları (Uri, Dosya, ...) ve geri kalanı her zaman
         // doğrudur; PHP'de de nesne yanlış olmaz (boş dizi hariç).

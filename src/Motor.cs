@@ -75,7 +75,8 @@ public sealed class Motor
         var t = _app.Varlik(v);
         return t.Kalemler == null
             ? new List<Kayit>()
-            : Listele(t.Kalemler.Varlik, new Kosul { [t.Kalemler.Alan] = ustId }, "id ASC");
+            : Listele(t.Kalemler.Varlik, new Kosul { [t.Kalemler.Alan] = ustId },
+                _app.Varlik(t.Kalemler.Varlik).Alan("sira") is { Sanal: false } ? "sira ASC, id ASC" : "id ASC");
     }
 
     /// <summary>Sanal alanları doldurur, sayısal değerleri tipine göre tamsayıya çevirir ya da yuvarlar.</summary>
@@ -86,7 +87,7 @@ public sealed class Motor
         foreach (var (alan, a) in t.Alanlar)
             if (!a.Sanal && r.Var(alan) && (a.Tip is "sayi" or "iliski" or "kullanici" or "para" or "ondalik" or "yuzde" or "evethayir") && Cevir.SayisalMi(r[alan]))
                 r[alan] = a.Tip is "sayi" or "iliski" or "kullanici" or "evethayir"
-                    ? Cevir.Tam(r[alan])
+                    ? (object)Cevir.Tam(r[alan])
                     : Math.Round(Cevir.Ondalik(r[alan]), a.EtkinBasamak, MidpointRounding.AwayFromZero);
         foreach (var (alan, a) in t.Alanlar)
             if (a.Sanal)
