@@ -40,7 +40,7 @@ public sealed class Davranis
     public Davranis Varsayilan(string varlik, string alan, Func<Uygulama, object?> fn) =>
         Kaydet(Yol.Varsayilan(varlik, alan), fn);
 
-    /// <summary>Kayıttan önce: (eski_kayit, yeni_kayit, uyg, satirlar) -> son_kayit. Tanımda kaydet_once kancası.</summary>
+    /// <summary>Kayıttan önce: (yeni_kayit, eski_kayit, uyg, satirlar) -> son_kayit. Tanımda kaydet_once kancası.</summary>
     public Davranis KaydetOnce(string varlik, Func<Kayit, Kayit, Uygulama, List<Kayit>, Kayit> fn) =>
         Kaydet(Yol.Kanca(varlik, "kaydet_once"), fn);
 

@@ -533,7 +533,7 @@ public sealed class Db : IDisposable
             int i => (long)i,
             short or ushort or byte or sbyte or uint => Convert.ToInt64(d, CultureInfo.InvariantCulture),
             ulong u when u > 9223372036854775807UL => (double)u,
-            ulong u => (double)(long)u,
+            ulong u => (long)u,
             decimal m => (double)m,
             double db => double.IsNaN(db) ? DBNull.Value : (object)db,
             float f => float.IsNaN(f) ? DBNull.Value : (object)(double)f,

@@ -555,9 +555,8 @@ public sealed class Kimlik
             throw new Hata("Kendi hesabınızı silemezsiniz.");
         }
 
-        // Counts all active administrators including this one; a passive administrator is still
-        // blocked while it is the only active one.
-        if (kul.Metin("rol") == "yonetici" && _app.Db.DegerTam("SELECT COUNT(*) FROM sistem_kullanici WHERE rol = 'yonetici' AND aktif = 1") <= 1)
+        // Blocked only when no other active administrator would remain.
+        if (kul.Metin("rol") == "yonetici" && _app.Db.DegerTam("SELECT COUNT(*) FROM sistem_kullanici WHERE rol = 'yonetici' AND aktif = 1 AND id <> ?", id) == 0)
         {
             throw new Hata("Son yönetici silinemez.");
         }

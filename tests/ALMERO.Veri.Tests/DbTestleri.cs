@@ -84,5 +84,7 @@ public class DbTestleri
         Assert.Equal("IĞDIR İSTANBUL", Ara("ığdır i"));
         Assert.Equal("Ankara_%", Ara("A_%"));
         Assert.Equal("", Ara("a%a"));
+        // Aralıktaki ulong tam sayı olarak bağlanır; metin kolonuna "7.0" değil "7" yazılır.
+        Assert.Equal("7", db.DegerMetin("SELECT ad FROM t WHERE id = ?", db.Ekle("t", new Kayit { ["ad"] = 7UL })));
     }
 }

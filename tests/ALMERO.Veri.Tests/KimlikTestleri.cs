@@ -203,6 +203,10 @@ public class KimlikTestleri
         Assert.Throws<Hata>(() => k.KullaniciSil(ben));
         k.KullaniciSil(ali);
         Assert.Null(k.KullaniciSatiri(ali));
+        // Pasif yönetici son yönetici değildir: etkin yönetici (ben) kalırken silinebilir.
+        var eski = k.KullaniciKaydet(new KullaniciBilgisi { Ad = "Eski Yönetici", KullaniciAdi = "eski", Sifre = "Eski12345", Aktif = false });
+        k.KullaniciSil(eski);
+        Assert.Null(k.KullaniciSatiri(eski));
 
         k.Cikis();
         Assert.Equal("Son yönetici silinemez.", Assert.Throws<Hata>(() => k.KullaniciSil(ben)).Message);
