@@ -624,7 +624,7 @@ public sealed class OzTest
     {
         // Çekirdek dışındaki ilk yığın karesi (sektör kodu) hatanın konumu olarak eklenir
         var kare = new StackTrace(e, true).GetFrames().FirstOrDefault(
-            f => f.GetFileName() is { } dosya && !dosya.Contains("ALMERO.Veri", StringComparison.OrdinalIgnoreCase));
+            f => f.GetFileName() is not null && f.GetMethod()?.DeclaringType?.Assembly != typeof(OzTest).Assembly);
         var konum = kare is null
             ? string.Empty
             : " (sektör kodu: " + Path.GetFileName(kare.GetFileName()) + ":" + kare.GetFileLineNumber() + ")";

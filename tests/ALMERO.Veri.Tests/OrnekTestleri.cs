@@ -12,4 +12,14 @@ public class OrnekTestleri
         Assert.Empty(sorunlu);
         Assert.Equal(0, sonuc.CikisKodu);
     }
+
+    [Fact]
+    public void OzTestHataKonumuCekirdegiDegilSektorKodunuGosterir()
+    {
+        var sonuc = new OzTest(() => TanimYukleyici.Yukle("""{ "ad": "K", "varliklar": { "kisi": { "alanlar": { "ad": { "tip": "metin", "zorunlu": true } } } } }"""),
+            () => new Davranis().Test("bozuk", app => app.Kaydet("kisi", new Kayit()))).Calistir();
+        Assert.Contains("(sektör kodu: OrnekTestleri.cs:", sonuc.Satirlar.Single(s => s.Baslik == "Sektör testi: bozuk").Mesaj);
+        // Demo adımının hatası çekirdekte doğar; sektör kodu konumu yoktur.
+        Assert.DoesNotContain("sektör kodu", sonuc.Satirlar.Single(s => s.Baslik == "Örnek veri (demo)").Mesaj);
+    }
 }
