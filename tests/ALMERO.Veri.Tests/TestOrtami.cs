@@ -1,6 +1,9 @@
 using ALMERO.Veri.Ornek;
 using Microsoft.Data.Sqlite;
 
+// Demo'nun üreteci ve ortam değişkenleri süreç boyunca tek: test sınıfları sırayla çalışır.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ALMERO.Veri.Tests;
 
 /// <summary>
