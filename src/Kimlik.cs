@@ -555,8 +555,9 @@ public sealed class Kimlik
             throw new Hata("Kendi hesabınızı silemezsiniz.");
         }
 
-        // Blocked only when no other active administrator would remain.
-        if (kul.Metin("rol") == "yonetici" && _app.Db.DegerTam("SELECT COUNT(*) FROM sistem_kullanici WHERE rol = 'yonetici' AND aktif = 1 AND id <> ?", id) == 0)
+        // Blocked only when no other active administrator would remain; the count includes this
+        // one when it is active.
+        if (kul.Metin("rol") == "yonetici" && _app.Db.DegerTam("SELECT COUNT(*) FROM sistem_kullanici WHERE rol = 'yonetici' AND aktif = 1") - (kul.Bool("aktif") ? 1 : 0) <= 0)
         {
             throw new Hata("Son yönetici silinemez.");
         }
