@@ -200,17 +200,18 @@ public sealed class Db : IDisposable
                 if (_islemDerinligi == 0)
                 {
                     // _islem is cleared before Commit. If Commit throws, the catch below sees no
-                    // open transaction and does not roll it back a second time.
+                    // open transaction and does not roll it back a second time; disposing the
+                    // failed transaction rolls it back.
                     var islem = _islem;
                     _islem = null;
-                    islem?.Commit();
-                    islem?.Dispose();
+                    using (islem) islem?.Commit();
                 }
                 return sonuc;
             }
             catch
             {
-                _islemDerinligi--;
+                // A failed outermost Commit has already lowered the depth to 0.
+                if (_islemDerinligi > 0) _islemDerinligi--;
                 // An inner failure only rethrows. The whole transaction is rolled back when the
                 // exception reaches the outermost call, unless an outer caller catches it first.
                 if (_islemDerinligi == 0 && _islem != null)

@@ -325,6 +325,8 @@ public static class Cevir
     /// </summary>
     public static bool AyniMi(object? a, object? b)
     {
+        // Two floats compare as floats, since their 14-digit text can hide a difference.
+        if (a is double x && b is double y) return x == y;
         var s = Metin(a);
         var s2 = Metin(b);
         // Equal text is enough on its own, so two null values, or null and "", compare equal.

@@ -44,8 +44,9 @@ public sealed class EkHizmeti
     public void Sil(long ekId)
     {
         var ek = _app.Db.Satir("SELECT * FROM sistem_ek WHERE id = ?", ekId) ?? throw new Hata("Dosya bulunamadı.");
-        // Deletion checks only entity write permission, not who uploaded the file or row access.
-        if (!_app.Kimlik.Izin(ek.Metin("varlik"), "yaz"))
+        // Like adding, deletion needs entity write permission and row access; who uploaded the file
+        // is not checked.
+        if (!_app.Kimlik.Izin(ek.Metin("varlik"), "yaz") || !_app.Motor.ErisimVar(ek.Metin("varlik"), ek.Tam("kayit_id")))
             throw new Hata("Bu işlem için yetkiniz yok. Yöneticinizle görüşün.");
         // The row is removed before the file, so a file that cannot be deleted stays on disk with
         // no row pointing to it.

@@ -102,7 +102,8 @@ public sealed class Kosul : IEnumerable<KosulOgesi>
     public static Kosul Birlestir(params Kosul[] kosullar)
     {
         var sonuc = new Kosul();
-        foreach (var k in kosullar)
+        // A lone null binds to the array itself, which is then read as empty.
+        foreach (var k in kosullar ?? [])
         {
             // Null inputs are skipped, so Birlestir(null) returns an empty Kosul.
             if (k == null) continue;

@@ -66,6 +66,10 @@ public sealed class Motor
         : D.ListeKosulFn(v)?.Invoke(_app) ?? new Kosul();
     public bool ErisimVar(string v, long id)
     {
+        var t = _app.Varlik(v);
+        // An item row is accessible when its parent record is; a row with no parent has no scope.
+        if (t.KalemUst != null && t.KalemBaglanti != null)
+            return Bul(v, id) is not { } k || Cevir.Bos(k[t.KalemBaglanti]) || ErisimVar(t.KalemUst, Cevir.Tam(k[t.KalemBaglanti]));
         var kosul = ErisimKosulu(v);
         // An empty scope means everything is accessible, so no count query runs.
         return kosul.Bos || Say(v, Kosul.Kesisim(kosul, new Kosul { ["id"] = id })) > 0;
@@ -643,11 +647,14 @@ public sealed class Motor
         var anahtar = v + "#" + id.ToString(CultureInfo.InvariantCulture);
         // The lock is held only for cache reads and writes; the lookup and name building run
         // outside it, so two callers may build the same name at once, which is harmless because
-        // both write the same value.
+        // both write the same value, or one may read the placeholder cached below.
         lock (_onbellekKilit) if (_gorunumOnbellek.TryGetValue(anahtar, out var onb)) return onb;
         var k = Bul(v, id);
         // A missing record is cached as "#id (silinmiş)" until the next cache clear.
         if (k == null) { var bulunmadi = "#" + id.ToString(CultureInfo.InvariantCulture) + " (silinmiş)"; lock (_onbellekKilit) _gorunumOnbellek[anahtar] = bulunmadi; return bulunmadi; }
+        // "Tekil #id" is cached while the name is built, so a relation that leads back to this
+        // record reads it instead of recursing without end.
+        lock (_onbellekKilit) _gorunumOnbellek[anahtar] = _app.Varlik(v).Tekil + " #" + id.ToString(CultureInfo.InvariantCulture);
         return GorunumAdi(v, k);
     }
     public string GorunumAdi(string v, Kayit kayit)
@@ -662,7 +669,7 @@ public sealed class Motor
                 var a = t.Alan(m.Groups[1].Value);
                 if (a == null) return Cevir.Metin(kayit[m.Groups[1].Value]) ?? "";
                 // Related fields expand to the target's display name; a relation that points back
-                // along the chain could recurse without limit.
+                // along the chain reads the placeholder that GorunumAdi(v, id) cached.
                 if (a.Tip == "iliski") return !Cevir.Bos(kayit[a.Anahtar]) && a.Varlik != null ? GorunumAdi(a.Varlik, Cevir.Tam(kayit[a.Anahtar])) : "";
                 return Alan.Goster(a, kayit[a.Anahtar], _app, kayit);
             });

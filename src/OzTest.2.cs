@@ -248,8 +248,10 @@ public sealed class OzTest
             }
 
             Adim("İlişki arama " + vk, () => app.Motor.IliskiAra(vk, "a"));
-            // Detail, edit form and printout steps only run when the entity has at least one row.
-            var ilk = app.Listele(vk, null, null, 1).FirstOrDefault();
+            // Detail, edit form and printout steps only run when the entity has at least one row. A
+            // failing list query was already reported by the list step, so it only skips them.
+            Kayit? ilk = null;
+            try { ilk = app.Listele(vk, null, null, 1).FirstOrDefault(); } catch (System.Exception) { }
             if (ilk is not null)
             {
                 Adim("Detay " + vk, () =>

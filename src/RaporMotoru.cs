@@ -81,12 +81,12 @@ public sealed class RaporMotoru
             var etiket = islem switch { "say" => "Adet", "topla" => "Toplam", "ortalama" => "Ortalama", "en_cok" => "En yüksek", "en_az" => "En düşük", _ => islem };
             olc.Add(new RaporOlcumu(alan, islem, alan == "*" ? "Kayıt sayısı" : etiket + " " + Tr.TrKucuk(v.Alan(alan)?.Etiket ?? alan)));
         }
-        // Date-period groups sort in time order; other groups sort by the first measure, largest
-        // first. With no measures, o_0 does not exist.
-        var siralama = tur.Length > 0 ? "grup ASC" : "o_0 DESC";
+        // Date-period groups, and groups with no measures, sort in group order; other groups sort by
+        // the first measure, largest first.
+        var siralama = tur.Length > 0 || select.Count == 0 ? "grup ASC" : "o_0 DESC";
 
         // The query returns at most 500 groups.
-        var rows = db.Satirlar($"SELECT {ifade} AS grup, {string.Join(", ", select)} FROM {db.Q(v.Anahtar)} WHERE {where} GROUP BY grup ORDER BY {siralama} LIMIT 500", args);
+        var rows = db.Satirlar($"SELECT {string.Join(", ", select.Prepend($"{ifade} AS grup"))} FROM {db.Q(v.Anahtar)} WHERE {where} GROUP BY grup ORDER BY {siralama} LIMIT 500", args);
         // If the grouping field is not defined on the entity, it is shown as the creation
         // date-time column.
         var grupAlan = v.Alan(alanAdi) ?? new AlanTanim { Anahtar = alanAdi, Tip = "tarihsaat", Etiket = "Oluşturma" };

@@ -60,9 +60,9 @@ public sealed class TakvimMotoru
     public TakvimAyi Ay(string? yilAy = null)
     {
         var m = Regex.Match(yilAy ?? string.Empty, @"^([0-9]{4})-([0-9]{2})$");
-        // A month outside 1 to 12 or any other shape falls back to the current month; the year is
-        // not range-checked here.
-        return m.Success && int.Parse(m.Groups[2].Value) is >= 1 and <= 12
+        // A month outside 1 to 12, a year outside 2 to 9998 (where the month or its neighbours
+        // could not be dated) or any other shape falls back to the current month.
+        return m.Success && int.Parse(m.Groups[2].Value) is >= 1 and <= 12 && int.Parse(m.Groups[1].Value) is >= 2 and <= 9998
             ? Ay(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value))
             : Ay(Saat.Bugun.Year, Saat.Bugun.Month);
     }

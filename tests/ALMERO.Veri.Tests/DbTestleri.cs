@@ -1,3 +1,5 @@
+using Microsoft.Data.Sqlite;
+
 namespace ALMERO.Veri.Tests;
 
 public class DbTestleri
@@ -52,6 +54,15 @@ public class DbTestleri
             db.Islem(() => throw new InvalidOperationException());
         }));
         Assert.False(db.IslemdeMi);
+        Assert.Equal(2, db.DegerTam("SELECT COUNT(*) FROM t"));
+
+        // Commit'in kendisi hata verirse (ertelenmiş yabancı anahtar) işlem geri alınır, sonraki işlemler yine işlem açar.
+        db.Sorgu("PRAGMA foreign_keys = ON");
+        db.Sorgu("CREATE TABLE c (id INTEGER PRIMARY KEY, t_id INTEGER REFERENCES t(id) DEFERRABLE INITIALLY DEFERRED)");
+        Assert.Throws<SqliteException>(() => db.Islem(() => db.Ekle("c", new Kayit { ["t_id"] = 99 })));
+        Assert.False(db.IslemdeMi);
+        Assert.Equal(0, db.DegerTam("SELECT COUNT(*) FROM c"));
+        Assert.Throws<InvalidOperationException>(() => db.Islem(() => { Ekle(db, "g"); throw new InvalidOperationException(); }));
         Assert.Equal(2, db.DegerTam("SELECT COUNT(*) FROM t"));
     }
 

@@ -26,6 +26,7 @@ public class GorunumTestleri
         "aylik": { "varlik": "kisi", "grupla": "ay:tarih", "tarih_alani": "tarih", "olcumler": { "tutar": "en_cok", "puan": "en_az" } },
         "yillik": { "varlik": "kisi", "grupla": "yil:tarih", "olcumler": { "tutar": "topla" } },
         "gunluk": { "varlik": "kisi", "grupla": "gun:tarih", "olcumler": { "tutar": "topla" } },
+        "olcumsuz": { "varlik": "kisi", "grupla": "bolge", "olcumler": {} },
         "yasak": { "varlik": "gizli", "grupla": "ad", "kosul": { "yok": 1 } },
         "ozel": { "baslik": "Özel rapor", "fn": { "$fn": "ozel" } }
       },
@@ -214,6 +215,7 @@ public class GorunumTestleri
         Assert.Equal([null, null], ay.Toplamlar);
         Assert.Equal(["2025", "2026"], o.App.Raporlar.Calistir("yillik").Satirlar.Select(s => s.GrupEtiketi));
         Assert.Equal(["31.03.2025", "01.04.2025", "05.01.2026"], o.App.Raporlar.Calistir("gunluk").Satirlar.Select(s => s.GrupEtiketi));
+        Assert.Equal(["A", "B"], o.App.Raporlar.Calistir("olcumsuz").Satirlar.Select(s => s.GrupEtiketi));
 
         Assert.Equal(42, o.App.Raporlar.Ozel("ozel"));
         // "yasak" raporunun koşulu sorguda hata verirdi; personel ondan önce reddedilir.

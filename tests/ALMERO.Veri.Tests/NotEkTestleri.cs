@@ -51,4 +51,41 @@ public class NotEkTestleri
         Assert.True(File.Exists(kaynak));
         Assert.Equal([ikinci], app.Ekler.Listele("musteri", m).Select(e => e.Id));
     }
+
+    [Fact]
+    public void EkSilme_VeKalemErisimi_KaydinKapsaminaBagli()
+    {
+        using var o = KayitTestleri.Ortam(d => d
+            .ListeKosul("musteri", app => app.Kimlik.Yonetici ? null : new Kosul { ["ad"] = "Veli" })
+            .ListeKosul("siparis", app => app.Kimlik.Yonetici ? null : new Kosul { ["kod"] = "ACIK" }));
+        var app = o.App;
+        var m = app.Kaydet("musteri", new Kayit { ["ad"] = "Ali" });
+        var kaynak = Path.Combine(o.Klasor, "a.txt");
+        File.WriteAllText(kaynak, "x");
+        var ek = app.Ekler.Ekle("musteri", m, kaynak);
+        var acik = app.Kaydet("siparis", new Kayit { ["musteri_id"] = m, ["kod"] = "ACIK" }, null, [KayitTestleri.Satir("A", 1m)]);
+        var kapali = app.Kaydet("siparis", new Kayit { ["musteri_id"] = m }, null, [KayitTestleri.Satir("B", 1m)]);
+        app.Kimlik.OturumAc(app.KullaniciOlustur("Per Sonel", "per", TestOrtami.Sifre, "personel"));
+
+        // Personel müşteriye yazabilir ama Ali kapsamı dışında: eki silemez.
+        Assert.Throws<Hata>(() => app.Ekler.Sil(ek));
+        Assert.True(File.Exists(app.Ekler.TamYol(ek)));
+        // Kalem satırı üst siparişin kapsamını izler.
+        Assert.Equal("A", o.Motor.Detay("siparis_kalem", app.Motor.Kalemler("siparis", acik)[0].Id).Kayit["ad"]);
+        Assert.Throws<Hata>(() => o.Motor.Detay("siparis_kalem", app.Motor.Kalemler("siparis", kapali)[0].Id));
+    }
+
+    [Fact]
+    public void GorunumAdi_KendineDonenIliskideDurur()
+    {
+        using var o = new TestOrtami("""
+            {"varliklar":{"birim":{"tekil":"Birim","gorunum":"{ad} / {ust_id}",
+              "alanlar":{"ad":"metin","ust_id":{"tip":"iliski","varlik":"birim"}}}}}
+            """);
+        var app = o.App;
+        var a = app.Kaydet("birim", new Kayit { ["ad"] = "A" });
+        var b = app.Kaydet("birim", new Kayit { ["ad"] = "B", ["ust_id"] = a });
+        app.Kaydet("birim", new Kayit { ["ust_id"] = b }, a);
+        Assert.StartsWith("A / B / ", o.Motor.GorunumAdi("birim", a));
+    }
 }
