@@ -733,10 +733,10 @@ public sealed class Motor
             else if (KolonVar(t, anahtar)) filtre[anahtar] = deger == "__bos" ? null : deger; // "__bos" = boş olanları göster
         }
         Kosul? rol = D.ListeKosulFn(t.Anahtar)?.Invoke(_app);
-        // The role condition is merged after the user filters so it always applies to list
-        // queries.
-        if (rol != null) filtre = Kosul.Birlestir(filtre, rol);
-        if (istek.EkKosul != null) filtre = Kosul.Birlestir(filtre, istek.EkKosul);
+        // The role condition is added to the user filters, both holding on a shared key, so it
+        // always applies to list queries.
+        if (rol != null) filtre = Kosul.Kesisim(filtre, rol);
+        if (istek.EkKosul != null) filtre = Kosul.Kesisim(filtre, istek.EkKosul);
         var parcalar = new List<string> { KosulSql(t, filtre, p) };
         var arama = (istek.Arama ?? "").Trim();
         if (arama.Length > 0 && t.AraAlanlari.Count > 0)
@@ -808,14 +808,14 @@ public sealed class Motor
         if (a.Varlik == null) return null;
         // Above the limit the filter bar switches to search, so the full list is not loaded.
         if (Say(a.Varlik) > sinir) return null;
-        return Listele(a.Varlik, Kosul.Birlestir(a.IliskiKosul, ErisimKosulu(a.Varlik)), limit: sinir)
+        return Listele(a.Varlik, Kosul.Kesisim(a.IliskiKosul, ErisimKosulu(a.Varlik)), limit: sinir)
             .Select(k => new IliskiSecenegi(k.Id, GorunumAdi(a.Varlik, k))).OrderBy(x => x.Ad, DogalSiralama.Ornek).ToList();
     }
     /// <summary>Form seçenekleri: hedef çok kayıtlıysa ve doldurma yoksa arama moduna döner.</summary>
     public IliskiListesi FormIliskiSecenekleri(AlanTanim a, object? mevcutDeger = null)
     {
         var hedef = a.Varlik ?? throw new Hata("İlişki hedefi yok: " + a.Anahtar);
-        var kosul = Kosul.Birlestir(a.IliskiKosul, ErisimKosulu(hedef));
+        var kosul = Kosul.Kesisim(a.IliskiKosul, ErisimKosulu(hedef));
         var toplam = Say(hedef, kosul);
         var mevcut = Cevir.TamVeyaNull(mevcutDeger);
         var idsiz = a.Doldur is { Count: > 0 };

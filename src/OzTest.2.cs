@@ -359,8 +359,10 @@ public sealed class OzTest
                         }
                     });
 
-                // Tek kayıt erişim denetimi, liste koşulunun sonuç kümesiyle uyuşmalı.
-                var erisim = app.Motor.ErisimKosulu(vk);
+                // Tek kayıt erişim denetimi, liste koşulunun sonuç kümesiyle uyuşmalı. Liste koşulu
+                // hata verirse bunu yukarıdaki liste adımı bildirdi; denetim atlanır.
+                Kosul erisim;
+                try { erisim = app.Motor.ErisimKosulu(vk); } catch (System.Exception) { continue; }
                 if (!erisim.Bos)
                 {
                     Adim("Rol " + rol + " kayıt erişimi " + vk, () =>

@@ -110,14 +110,14 @@ public sealed class PanoMotoru
                     case "sayi":
                         // The item's own condition is merged with the access condition, so the
                         // count never includes records outside the user's scope.
-                        var say = _app.Say(o.Varlik!, Kosul.Birlestir(o.Kosul, _app.Motor.ErisimKosulu(o.Varlik!)));
+                        var say = _app.Say(o.Varlik!, Kosul.Kesisim(o.Kosul, _app.Motor.ErisimKosulu(o.Varlik!)));
                         // Ham değer kutucuktan alınır; kart metninden parse etmek rozetleri kırılgan kılar.
                         kutucuklar.Add(new() { Oge = o, Deger = Tr.SayiBicim(say, 0), HamDeger = say,
                             Ikon = o.Ikon ?? tanim.Varliklar[o.Varlik!].Ikon, Filtre = KosulFiltresi(o.Kosul) });
                         break;
                     case "toplam":
                         var alan = tanim.Varliklar[o.Varlik!].Alanlar[o.Alan!];
-                        var toplam = _app.Topla(o.Varlik!, o.Alan!, Kosul.Birlestir(o.Kosul, _app.Motor.ErisimKosulu(o.Varlik!)));
+                        var toplam = _app.Topla(o.Varlik!, o.Alan!, Kosul.Kesisim(o.Kosul, _app.Motor.ErisimKosulu(o.Varlik!)));
                         // An empty formatted total falls back to the text "0" so the tile never
                         // shows a blank value.
                         kutucuklar.Add(new() { Oge = o, Deger = Alan.Goster(alan, toplam, _app) is { Length: > 0 } s ? s : "0",
@@ -197,7 +197,7 @@ public sealed class PanoMotoru
         var ilk = bugun.AddMonths(-(ay - 1)).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
         var p2 = new List<object?>();
-        var k = Kosul.Birlestir(p.Kosul, _app.Motor.ErisimKosulu(p.Varlik!));
+        var k = Kosul.Kesisim(p.Kosul, _app.Motor.ErisimKosulu(p.Varlik!));
         // This setting replaces any lower-bound key the merged condition already had for the date
         // field.
         k[tarih + " >="] = ilk;
@@ -232,7 +232,7 @@ public sealed class PanoMotoru
     private PanoKarti KucukListe(PanoOge p)
     {
         var tanim = _app.Varlik(p.Varlik!);
-        var k = _app.Listele(p.Varlik!, Kosul.Birlestir(p.Kosul, _app.Motor.ErisimKosulu(p.Varlik!)),
+        var k = _app.Listele(p.Varlik!, Kosul.Kesisim(p.Kosul, _app.Motor.ErisimKosulu(p.Varlik!)),
             p.Sirala, p.Adet ?? 6, 0);
         // Without explicit fields, the first two list fields other than the display field are
         // shown.

@@ -52,7 +52,7 @@ public sealed class RaporMotoru
         var bitis = Alan.TarihCoz(bit) ?? Tr.Bugun();
         // The access condition is merged into the report's own condition, so report filters can
         // narrow the rows a user may see but never widen them.
-        var kosul = Kosul.Birlestir(t.Kosul, _app.Motor.ErisimKosulu(v.Anahtar));
+        var kosul = Kosul.Kesisim(t.Kosul, _app.Motor.ErisimKosulu(v.Anahtar));
         if (t.TarihAlani != null)
         {
             // An unknown date field is treated as a plain date, so no time suffix is added to it.
@@ -85,8 +85,9 @@ public sealed class RaporMotoru
         // the first measure, largest first.
         var siralama = tur.Length > 0 || select.Count == 0 ? "grup ASC" : "o_0 DESC";
 
-        // The query returns at most 500 groups.
-        var rows = db.Satirlar($"SELECT {string.Join(", ", select.Prepend($"{ifade} AS grup"))} FROM {db.Q(v.Anahtar)} WHERE {where} GROUP BY grup ORDER BY {siralama} LIMIT 500", args);
+        // The query returns at most 500 groups. It groups by position, since a field named "grup"
+        // would take the place of the alias in GROUP BY.
+        var rows = db.Satirlar($"SELECT {string.Join(", ", select.Prepend($"{ifade} AS grup"))} FROM {db.Q(v.Anahtar)} WHERE {where} GROUP BY 1 ORDER BY {siralama} LIMIT 500", args);
         // If the grouping field is not defined on the entity, it is shown as the creation
         // date-time column.
         var grupAlan = v.Alan(alanAdi) ?? new AlanTanim { Anahtar = alanAdi, Tip = "tarihsaat", Etiket = "Oluşturma" };
@@ -138,7 +139,8 @@ public sealed class RaporMotoru
         var a = t.Alan(alan);
         if (a == null) return Tr.SayiKisa(deger);
         // Averages are rounded half away from zero to 2 places before display, e.g. 12.345 becomes
-        // 12.35.
+        // 12.35; a whole-number field shows its average with 2 places, as the Excel export does.
+        if (islem == "ortalama" && a.Tip == "sayi") { a = a.Kopya(); a.Tip = "ondalik"; a.Basamak = 2; }
         return Alan.Goster(a, islem == "ortalama" ? Math.Round(deger, 2, MidpointRounding.AwayFromZero) : deger, _app);
     }
 

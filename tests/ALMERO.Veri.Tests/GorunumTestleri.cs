@@ -12,7 +12,8 @@ public class GorunumTestleri
           "alanlar": {
             "ad": { "tip": "metin" }, "bolge": { "tip": "metin", "etiket": "Bölge" }, "tutar": { "tip": "para" },
             "puan": { "tip": "sayi" }, "tarih": { "tip": "tarih" }, "aktif": { "tip": "evethayir", "varsayilan": true },
-            "dogum": { "tip": "tarih", "hatirlat": 10, "geciken_gun": 3, "hatirlat_kosul": { "aktif": 1 }, "hatirlat_etiketi": "Doğum günü" }
+            "dogum": { "tip": "tarih", "hatirlat": 10, "geciken_gun": 3, "hatirlat_kosul": { "aktif": 1 }, "hatirlat_etiketi": "Doğum günü" },
+            "grup": { "tip": "sayi" }
           } },
         "is": { "baslik": "İşler", "tekil": "İş", "ikon": "cekic", "gorunum": "konu",
           "alanlar": { "konu": { "tip": "metin" }, "bas": { "tip": "tarihsaat", "takvim": true } },
@@ -187,6 +188,8 @@ public class GorunumTestleri
         p = o.App.Pano.Hesapla();
         Assert.Equal(["Aktif", "Tutar"], p.Kutucuklar.Select(k => k.Baslik));
         Assert.Equal((2m, 90m), (p.Kutucuklar[0].HamDeger, p.Kutucuklar[1].HamDeger));
+        // Kapsam kullanıcının aynı alandaki süzgecinin yerini almaz: B bölgesi süzgeci boş döner.
+        Assert.Empty(o.Motor.ListeSorgula("kisi", new ListeIstegi().Filtre("bolge", "B")).Kayitlar);
         Assert.Equal(50m, p.Kartlar.Single(k => k.Baslik == "Aylık").Seri!.Sum(s => s.Deger));
         Assert.Empty(p.SonIslemler);
     }
@@ -206,6 +209,7 @@ public class GorunumTestleri
         Assert.Equal(["Bölge", "Kayıt sayısı", "Toplam tutar", "Ortalama puan"], r.Basliklar);
         Assert.Equal(["A", "B"], r.Satirlar.Select(s => s.GrupEtiketi));
         Assert.Equal([2m, 40m, 2.5m], r.Satirlar[0].Degerler);
+        Assert.Equal("2,50", r.Satirlar[0].Metinler[2]);
         Assert.Equal([3m, 45m, null], r.Toplamlar);
 
         var ay = o.App.Raporlar.Calistir("aylik", "2025-01-01", "2026-12-31");

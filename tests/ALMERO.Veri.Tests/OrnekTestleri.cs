@@ -22,4 +22,12 @@ public class OrnekTestleri
         // Demo adımının hatası çekirdekte doğar; sektör kodu konumu yoktur.
         Assert.DoesNotContain("sektör kodu", sonuc.Satirlar.Single(s => s.Baslik == "Örnek veri (demo)").Mesaj);
     }
+
+    [Fact]
+    public void OzTest_RolListeKosuluHatasiniBildirirVeBiter()
+    {
+        var sonuc = new OzTest(() => TanimYukleyici.Yukle("""{ "ad": "K", "roller": { "personel": "Personel" }, "varliklar": { "kisi": { "alanlar": { "ad": "metin" } } } }"""),
+            () => new Davranis().ListeKosul("kisi", app => app.Kimlik.Yonetici ? null : throw new Hata("kapsam bozuk"))).Calistir();
+        Assert.Contains("kapsam bozuk", sonuc.Satirlar.Single(s => s.Baslik == "Rol personel liste kisi").Mesaj);
+    }
 }
