@@ -379,8 +379,10 @@ public sealed class Motor
             // Only a non-empty all-digit id refers to an existing row; negative, empty or
             // non-numeric ids (such as temporary client ids) mean a new row.
             ham["id"] = id is not null && Cevir.Metin(id) is { Length: > 0 } ids && ids.All(char.IsAsciiDigit) ? Cevir.Tam(id) : null; // negatif/boş/sayı değil: yeni satır
-            foreach (var (alan, ka) in kt.Alanlar) if (!ka.Sanal && alan != bag && ham[alan] == null && VarsayilanVar(ka)) ham[alan] = Alan.GirdidenAl(ka, VarsayilanCoz(ka));
-            foreach (var (alan, ka) in kt.Alanlar) if (ka.Tip == "evethayir" && !ham.Var(alan) && alan != bag) ham[alan] = 0L;
+            // As on the parent, defaults fill only new rows; a missing yes/no field counts as an
+            // unticked box unless it is hidden from the form, so an existing row keeps it.
+            foreach (var (alan, ka) in kt.Alanlar) if (!ka.Sanal && alan != bag && ham[alan] == null && ham["id"] == null && VarsayilanVar(ka)) ham[alan] = Alan.GirdidenAl(ka, VarsayilanCoz(ka));
+            foreach (var (alan, ka) in kt.Alanlar) if (ka.Tip == "evethayir" && !ham.Var(alan) && alan != bag && (ham["id"] == null || !ka.FormdanGizle)) ham[alan] = 0L;
             FormulHesapla(kt, ham);
             // The link field is skipped during validation because the parent id is not known yet;
             // it is set only in KalemleriEsitle.
@@ -564,14 +566,15 @@ public sealed class Motor
             string no;
             // The counter is advanced until the number is unused in the table, so numbers entered
             // by hand are skipped; with counter 7, four digits and prefix "FT", the next number is
-            // "FT-2025-0008", or "FT-2025-0009" if that is taken.
+            // "FT-2025-0008", or "FT-2025-0009" if that is taken. A format without "{sira}" gives
+            // the same number on every pass, so it is used as it is.
             do
             {
                 deger++;
                 // PadLeft only pads: with Hane 4, 12345 stays "12345".
                 var sira = deger.ToString(CultureInfo.InvariantCulture).PadLeft(hane, '0');
                 no = OtomatikNoDesen.Replace(bicim, m => m.Groups[1].Value switch { "onek" => a.Onek ?? "", "yil" => yil, "ay" => ay, _ => sira });
-            } while (Db.DegerTam($"SELECT COUNT(*) FROM {Db.Q(v)} WHERE {Db.Q(a.Anahtar)} = ?", [no]) > 0);
+            } while (bicim.Contains("{sira}") && Db.DegerTam($"SELECT COUNT(*) FROM {Db.Q(v)} WHERE {Db.Q(a.Anahtar)} = ?", [no]) > 0);
             // The counter is stored inside the same transaction as the lookup, so two saves in one
             // process cannot both read the same counter value and issue the same number.
             if (sayac != null) Db.Guncelle("sistem_sayac", new Kayit { ["deger"] = deger }, sayac.Id);

@@ -45,6 +45,12 @@ public class EkranTestleri
         o.Motor.FormKaydet("siparis", id, new Kayit { ["musteri_id"] = m.ToString() }, [new Kayit { ["ad"] = "C", ["tutar"] = "3,50" }]);
         Assert.Equal(["C"], o.Motor.Kalemler("siparis", id).Select(s => s.Metin("ad")));
         Assert.Equal(3.5m, app.Bul("siparis", id)!["ara"]);
+        // Formda gösterilmeyen kalem alanları var olan satırda korunur.
+        var c = o.Motor.Kalemler("siparis", id)[0].Id;
+        app.Kaydet("siparis_kalem", new Kayit { ["teslim"] = true, ["durum"] = "kapali" }, c);
+        o.Motor.FormKaydet("siparis", id, new Kayit { ["musteri_id"] = m.ToString() }, [new Kayit { ["id"] = c.ToString(), ["ad"] = "C", ["tutar"] = "4" }]);
+        var satir = app.Bul("siparis_kalem", c)!;
+        Assert.Equal((1L, "kapali", 4m), (satir["teslim"], satir["durum"], satir["tutar"]));
     }
 
     [Fact]

@@ -26,7 +26,8 @@ public class KayitTestleri
        "kdv":{"tip":"para","formul":"ara * 20 / 100"}},
       "kalemler":{"varlik":"siparis_kalem","alan":"siparis_id","en_az":1,"toplamlar":{"ara":"tutar"}}},
      "siparis_kalem":{"alanlar":{"siparis_id":{"tip":"iliski","varlik":"siparis"},"sira":"sayi",
-       "ad":{"tip":"metin","zorunlu":true},"tutar":"para"}}},
+       "ad":{"tip":"metin","zorunlu":true},"tutar":"para","teslim":{"tip":"evethayir","formdan_gizle":true},
+       "durum":{"tip":"secim","secenekler":["acik","kapali"],"varsayilan":"acik","formdan_gizle":true}}}},
      "belgeler":{"fis":{"varlik":"siparis","dosya":"fis.html","roller":["yonetici"]},
        "irsaliye":{"varlik":"siparis","dosya":"irs.html","kosul":{"$fn":"k"}}}}
     """;
@@ -104,6 +105,11 @@ public class KayitTestleri
         Assert.Equal("SP-2025-001", No());
         Assert.Equal("SP-2025-003", No());
         Assert.Equal("SP-2026-001", No(yil: 2026));
+
+        // {sira}'sız biçim her turda aynı numarayı verir; sayaç döngüsü takılmaz.
+        using var o2 = new TestOrtami("""{"varliklar":{"belge":{"alanlar":{"no":{"tip":"otomatik_no","onek":"B","bicim":"{onek}-{yil}"}}}}}""");
+        o2.App.Kaydet("belge", new Kayit());
+        Assert.Equal("B-" + Saat.Simdi.Year, o2.App.Bul("belge", o2.App.Kaydet("belge", new Kayit()))!["no"]);
     }
 
     [Fact]
