@@ -23,19 +23,19 @@ public sealed class AramaMotoru
         foreach (var (ad, v) in _app.Tanim.Varliklar)
         {
             if (!_app.Kimlik.Izin(ad, "oku") || v.AraAlanlari.Count == 0 || v.KalemUst != null) continue;
-            var ifadeler = new List<object?>();
+            var parametreler = new List<object?>();
             var kosul = new List<string>();
             // Each search field adds one placeholder and one value, in the same order, so the
             // parameter list stays aligned with the SQL.
-            foreach (var alan in v.AraAlanlari) { kosul.Add(db.AraIfadesi(db.Q(alan))); ifadeler.Add(db.AraDegeri(sorgu)); }
+            foreach (var alan in v.AraAlanlari) { kosul.Add(db.AraIfadesi(db.Q(alan))); parametreler.Add(db.AraDegeri(sorgu)); }
             var where = "(" + string.Join(" OR ", kosul) + ")";
             var erisim = _app.Motor.ErisimKosulu(ad);
             // The access condition is appended after the search values and adds its own parameters
             // to the same list, so this must come after the field loop.
-            if (!erisim.Bos) where += " AND " + _app.Motor.KosulSql(v, erisim, ifadeler); // erişim kısıtı da gözetilir
+            if (!erisim.Bos) where += " AND " + _app.Motor.KosulSql(v, erisim, parametreler); // erişim kısıtı da gözetilir
             // Math.Max keeps the limit at least 1 even for zero or negative input, and the
             // invariant culture keeps the number locale-neutral in the SQL.
-            var rows = db.Satirlar($"SELECT * FROM {db.Q(ad)} WHERE {where} ORDER BY id DESC LIMIT {Math.Max(1, varlikBasina).ToString(CultureInfo.InvariantCulture)}", ifadeler);
+            var rows = db.Satirlar($"SELECT * FROM {db.Q(ad)} WHERE {where} ORDER BY id DESC LIMIT {Math.Max(1, varlikBasina).ToString(CultureInfo.InvariantCulture)}", parametreler);
             if (rows.Count == 0) continue;
             var sonuc = new List<AramaSonucu>();
             foreach (var r in rows)

@@ -129,10 +129,10 @@ public static class Dalmenia
                 {
                     // Every created table gets an auto-increment integer id in addition to the
                     // defined columns.
-                    var dalmenia = new List<string> { "`id` INTEGER PRIMARY KEY AUTOINCREMENT" };
+                    var kolonTanimlari = new List<string> { "`id` INTEGER PRIMARY KEY AUTOINCREMENT" };
                     foreach (var (c, t) in cols)
-                        dalmenia.Add(db.Q(c) + " " + SqlTipi(t));
-                    db.Sorgu($"CREATE TABLE {db.Q(ad)} ({string.Join(", ", dalmenia)})");
+                        kolonTanimlari.Add(db.Q(c) + " " + SqlTipi(t));
+                    db.Sorgu($"CREATE TABLE {db.Q(ad)} ({string.Join(", ", kolonTanimlari)})");
                     degisiklik.Add($"Tablo oluşturuldu: {ad}");
                     continue;
                 }

@@ -348,8 +348,8 @@ public sealed class Davranis
 
         // Dashboard paths need exactly three segments with an in-range index, e.g. "pano.2.fn"
         // when the dashboard has at least three cards; the third segment itself is not checked.
-        return p.Length == 3 && p[0] == "pano" && int.TryParse(p[1], out var sayac)
-               && sayac < t.Pano.Count;
+        return p.Length == 3 && p[0] == "pano" && int.TryParse(p[1], out var kartSira)
+               && kartSira < t.Pano.Count;
     }
 
     /// <summary>Yol anahtarlarını tek yerde tutar.</summary>

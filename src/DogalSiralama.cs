@@ -46,8 +46,8 @@ public sealed class DogalSiralama : IComparer<string?>
             while (t < y.Length && !char.IsAsciiDigit(y[t])) t++;
             // Text runs compare with Turkish culture rules and ignore case, so dotted and dotless
             // i follow Turkish casing.
-            var r2 = Karsilastirici.Compare(x[a..s], y[b..t], CompareOptions.IgnoreCase);
-            if (r2 != 0) return r2;
+            var metinFarki = Karsilastirici.Compare(x[a..s], y[b..t], CompareOptions.IgnoreCase);
+            if (metinFarki != 0) return metinFarki;
             a = s; b = t;
         }
         // When one string runs out first, the shorter remainder sorts first; equal remainders

@@ -49,7 +49,7 @@ public sealed class EPosta
     /// <summary>Kayıtlı bir SMTP parolası olup olmadığı.</summary>
     public bool SifreKayitli => !string.IsNullOrEmpty(_app.Ayar("posta_sifre", null));
 
-    /// <summary>Posta_AyarlariKaydet — formdan gelen görünüm değerlerini anahtar/değer ayarlarına yazar.</summary>
+    /// <summary>Formdan gelen görünüm değerlerini anahtar/değer ayarlarına yazar.</summary>
     /// <returns>Geçersiz biçimde girilmiş alıcı adresleri.</returns>
     public List<string> AyarlariKaydet(PostaAyarlari a, bool sifreyiSil = false,
         IEnumerable<KeyValuePair<string, bool>>? bildirimler = null)
@@ -166,7 +166,7 @@ public sealed class EPosta
         PostaAyarlari? ayarDegis = null, IReadOnlyList<PostaEki>? ekler = null)
     {
         var h = Hazirla(alicilar, konu, html, tur, ayarDegis, ekler);
-        return h.Sonuc ?? Gonderimi(h);
+        return h.Sonuc ?? SmtpGonder(h);
     }
 
     /// <summary>E-postayı arka planda gönderir ve sonucunu döndürür.</summary>
@@ -178,7 +178,7 @@ public sealed class EPosta
         var hazirlik = Hazirla(alicilar, konu, html, tur, null, ekler);
         return hazirlik.Sonuc is not null
             ? Task.FromResult(hazirlik.Sonuc)
-            : Task.Run(() => Gonderimi(hazirlik));
+            : Task.Run(() => SmtpGonder(hazirlik));
     }
 
     private Hazirlik Hazirla(IReadOnlyList<string> alicilar, string konu, string html, string tur,
@@ -209,7 +209,7 @@ public sealed class EPosta
         return new(null, a, alicilar, konu, tur, mime, gonderen);
     }
 
-    private PostaSonucu Gonderimi(Hazirlik h)
+    private PostaSonucu SmtpGonder(Hazirlik h)
     {
         var a = h.Ayar;
         var aliciMetni = string.Join(", ", h.Alicilar);
@@ -241,7 +241,7 @@ public sealed class EPosta
         {
             // Parolayı teknik ayrıntıya taşımayız.
             var hataMetin = a.Sifre.Length >= 4 ? ex.Message.Replace(a.Sifre, "********") : ex.Message;
-            var aciklama = ex is SmtpHatasi h2 ? h2.TurkceAciklama : "E-posta gönderilemedi.";
+            var aciklama = ex is SmtpHatasi smtpHatasi ? smtpHatasi.TurkceAciklama : "E-posta gönderilemedi.";
             return KayitYaz("basarisiz", aciklama + " (Teknik ayrıntı: " + Tr.Kisalt(hataMetin, 300) + ")",
                 h.Tur, aliciMetni, h.Konu);
         }
@@ -250,7 +250,7 @@ public sealed class EPosta
     private sealed record Hazirlik(PostaSonucu? Sonuc, PostaAyarlari Ayar, IReadOnlyList<string> Alicilar,
         string Konu, string Tur, string Mime, string Gonderen);
 
-    /// <summary>Posta_KayitYaz: sistem_posta_kayit'a tür/alıcı/konu/durum/hata/tarih yazar.</summary>
+    /// <summary>sistem_posta_kayit'a tür/alıcı/konu/durum/hata/tarih yazar.</summary>
     private PostaSonucu KayitYaz(string durum, string? hata, string tur, string alici, string konu)
     {
         try
@@ -318,18 +318,18 @@ public sealed class EPosta
 
             var gorunum = _app.GorunumAdi(v, kayit);
             var gv = new StringBuilder();
-            foreach (var (ad, td) in tanim.Alanlar)
+            foreach (var (ad, alan) in tanim.Alanlar)
             {
-                if (td.Tip is "dosya" or "resim") // ikili alan gövdeye konmaz
+                if (alan.Tip is "dosya" or "resim") // ikili alan gövdeye konmaz
                 {
                     continue;
                 }
 
-                var deger = Alan.Goster(td, kayit[ad], _app, kayit);
+                var deger = Alan.Goster(alan, kayit[ad], _app, kayit);
                 if (deger.Length > 0)
                 {
                     gv.Append("<tr><td style=\"padding:6px 10px;border-bottom:1px solid #f0f0f0;color:#6b7280;width:38%\">")
-                        .Append(Tr.H(td.Etiket))
+                        .Append(Tr.H(alan.Etiket))
                         .Append("</td><td style=\"padding:6px 10px;border-bottom:1px solid #f0f0f0\">")
                         .Append(Tr.H(deger).Replace("\n", "<br>\n"))
                         .Append("</td></tr>");

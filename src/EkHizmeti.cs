@@ -32,13 +32,13 @@ public sealed class EkHizmeti
         var yol = _app.DosyaKaydet(kaynakDosya, "ekler_" + v, false, ad);
         // Size is read from the source file, which must still exist after the copy.
         var boyut = new FileInfo(kaynakDosya).Length;
-        var nid = _app.Db.Ekle("sistem_ek", new Kayit
+        var yeniId = _app.Db.Ekle("sistem_ek", new Kayit
         {
             ["varlik"] = v, ["kayit_id"] = id, ["ad"] = Tr.AltMetin(ad, 0, 200), ["yol"] = yol, ["boyut"] = boyut,
             ["tur"] = MimeTuru(ad), ["kullanici_id"] = _app.Kimlik.Kullanici?.Id, ["tarih"] = Tr.Simdi(),
         });
         _app.KayitEkle("ek", v, id, ad);
-        return nid;
+        return yeniId;
     }
 
     public void Sil(long ekId)

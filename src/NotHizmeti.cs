@@ -25,13 +25,13 @@ public sealed class NotHizmeti
         metin = (metin ?? "").Trim();
         // Blank notes are not stored and return 0 in place of an id.
         if (metin.Length == 0) return 0;
-        var nid = _app.Db.Ekle("sistem_not", new Kayit
+        var yeniId = _app.Db.Ekle("sistem_not", new Kayit
         {
             ["varlik"] = v, ["kayit_id"] = id, ["metin"] = Tr.AltMetin(metin, 0, 5000),
             ["kullanici_id"] = _app.Kimlik.Kullanici?.Id, ["tarih"] = Tr.Simdi(),
         });
         _app.KayitEkle("not", v, id, Tr.Kisalt(metin, 120));
-        return nid;
+        return yeniId;
     }
 
     /// <summary>

@@ -196,20 +196,20 @@ public sealed class PanoMotoru
         var bugun = new DateTime(Saat.Bugun.Year, Saat.Bugun.Month, 1);
         var ilk = bugun.AddMonths(-(ay - 1)).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
-        var p2 = new List<object?>();
+        var parametreler = new List<object?>();
         var k = Kosul.Kesisim(p.Kosul, _app.Motor.ErisimKosulu(p.Varlik!));
         // This setting replaces any lower-bound key the merged condition already had for the date
         // field.
         k[tarih + " >="] = ilk;
-        var s = _app.Motor.KosulSql(tanim, k, p2);
+        var s = _app.Motor.KosulSql(tanim, k, parametreler);
         // Alan verilmişse aylık toplam, yoksa kayıt sayısı.
         var toplam = p.Alan is null ? "COUNT(*)" : $"COALESCE(SUM({db.Q(p.Alan)}),0)";
 
         var satirlar = db.Satirlar(
-            $"SELECT {db.AyIfadesi(db.Q(tarih))} AS ay, {toplam} AS deger FROM {db.Q(p.Varlik!)} WHERE {s} GROUP BY ay ORDER BY ay", p2);
+            $"SELECT {db.AyIfadesi(db.Q(tarih))} AS ay, {toplam} AS deger FROM {db.Q(p.Varlik!)} WHERE {s} GROUP BY ay ORDER BY ay", parametreler);
         // Keys must match the yyyy-MM text built below, so AyIfadesi is relied on to produce that
         // same format; a month present twice would make ToDictionary throw.
-        var degerler = satirlar.ToDictionary(k2 => k2.Metin("ay"), k2 => Cevir.Ondalik(k2["deger"]), StringComparer.Ordinal);
+        var degerler = satirlar.ToDictionary(satir => satir.Metin("ay"), satir => Cevir.Ondalik(satir["deger"]), StringComparer.Ordinal);
 
         var seri = new List<(string, decimal)>();
         // Counting down from ay-1 places the oldest month first, and for example ay 3 in May gives

@@ -11,7 +11,7 @@ public sealed class PhpMt
     /// </summary>
     private const int N = 624, M = 397;
     private readonly uint[] _durum = new uint[N];
-    private int _sol, _sonraki;
+    private int _kalan, _sonraki;
 
     public const long EnBuyuk = 0x7FFFFFFF;
 
@@ -42,7 +42,7 @@ public sealed class PhpMt
         int kalan = M;
         while (--kalan > 0) { s[i] = Karistir(s[i + M - N], s[i], s[i + 1]); i++; }
         s[i] = Karistir(s[i + M - N], s[i], s[0]);
-        _sol = N;
+        _kalan = N;
         _sonraki = 0;
     }
 
@@ -50,8 +50,8 @@ public sealed class PhpMt
     public uint Ham32()
     {
         // When all N words have been used, the state is regenerated before the next one is read.
-        if (_sol == 0) Yenile();
-        _sol--;
+        if (_kalan == 0) Yenile();
+        _kalan--;
         uint y = _durum[_sonraki++];
         y ^= y >> 11;
         y ^= (y << 7) & 0x9D2C5680u;
@@ -71,8 +71,8 @@ public sealed class PhpMt
         {
             // Ranges wider than 32 bits combine two outputs and use a plain modulo, with no
             // rejection step.
-            ulong hammax = ((ulong)Ham32() << 32) | Ham32();
-            return min + (long)(hammax % (aralik + 1UL));
+            ulong ham64 = ((ulong)Ham32() << 32) | Ham32();
+            return min + (long)(ham64 % (aralik + 1UL));
         }
         return min + (long)AralikUret((uint)aralik);
     }

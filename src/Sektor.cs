@@ -49,17 +49,17 @@ public abstract class Sektor
         // An exact-name match wins first; otherwise suffix matching is case-insensitive and takes
         // the first hit, so several resources ending in the same name make the choice
         // order-dependent.
-        var kayit = asm.GetManifestResourceNames()
+        var kaynakAdi = asm.GetManifestResourceNames()
                         .FirstOrDefault(n => n.Equals(ad, StringComparison.OrdinalIgnoreCase))
                     ?? asm.GetManifestResourceNames()
                         .FirstOrDefault(n => n.EndsWith("." + ad, StringComparison.OrdinalIgnoreCase)
                                              || n.EndsWith(ad, StringComparison.OrdinalIgnoreCase));
-        if (kayit is null)
+        if (kaynakAdi is null)
         {
             return null;
         }
 
-        using var akis = asm.GetManifestResourceStream(kayit);
+        using var akis = asm.GetManifestResourceStream(kaynakAdi);
         // Guards against a listed name that still returns no stream, so callers get null instead
         // of an exception.
         if (akis is null)
@@ -68,7 +68,7 @@ public abstract class Sektor
         }
 
         // StreamReader uses its default UTF-8 handling with byte-order-mark detection.
-        using var yazar = new StreamReader(akis);
-        return yazar.ReadToEnd();
+        using var okuyucu = new StreamReader(akis);
+        return okuyucu.ReadToEnd();
     }
 }

@@ -10,7 +10,7 @@ public sealed class SmtpAyarlari
     public string Sifre { get; set; } = string.Empty;
     public bool SslDogrula { get; set; } = true;
     /// <summary>
-    /// Used as the connection timeout; Gonderimi always sets 15.
+    /// Used as the connection timeout; SmtpGonder always sets 15.
     /// </summary>
     public int ZamanAsimiSaniye { get; set; } = 15;
 

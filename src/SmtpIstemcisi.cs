@@ -90,12 +90,12 @@ public static class SmtpIstemcisi
             Bekle(akis, 354, SmtpHataTuru.Veri, "DATA not accepted");
 
             // SMTP veri modunda satır başındaki '.' gövde sonu sayıldığından iki kez yazılır.
-            var gorunecek = new StringBuilder();
+            var govde = new StringBuilder();
             foreach (var satir in mime.Replace("\r\n", "\n").Split('\n'))
-                gorunecek.Append(satir.StartsWith('.') ? "." + satir : satir).Append("\r\n");
-            gorunecek.Append(".\r\n");
+                govde.Append(satir.StartsWith('.') ? "." + satir : satir).Append("\r\n");
+            govde.Append(".\r\n");
 
-            var baytlar = Encoding.UTF8.GetBytes(gorunecek.ToString());
+            var baytlar = Encoding.UTF8.GetBytes(govde.ToString());
             akis.Write(baytlar, 0, baytlar.Length);
             akis.Flush();
             Bekle(akis, 250, SmtpHataTuru.Veri, "DATA not accepted");   // kuyruklanma onayı
@@ -207,18 +207,18 @@ public static class SmtpIstemcisi
     /// <summary>Bir satırı okur (<c>CR</c> karakterlerini atlar; EOF'ta <c>null</c> döner).</summary>
     private static string SatirOku(Stream akis)
     {
-        var bufer = new List<byte>(128);
+        var tampon = new List<byte>(128);
         while (true)
         {
             var b = akis.ReadByte();
             if (b < 0)
-                return bufer.Count == 0 ? null! : Encoding.UTF8.GetString(bufer.ToArray());
+                return tampon.Count == 0 ? null! : Encoding.UTF8.GetString(tampon.ToArray());
             if (b == '\n') break;
             if (b != '\r')
-                bufer.Add((byte)b);
-            if (bufer.Count > 8192)                                      // savunmacı üst sınır
+                tampon.Add((byte)b);
+            if (tampon.Count > 8192)                                     // savunmacı üst sınır
                 break;
         }
-        return Encoding.UTF8.GetString(bufer.ToArray());
+        return Encoding.UTF8.GetString(tampon.ToArray());
     }
 }

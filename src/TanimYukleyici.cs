@@ -29,10 +29,10 @@ public static partial class TanimYukleyici
 
         // v2 paketli formu: { "tanim": {...}, "fonksiyonlar": [...] }
         List<string>? eskiYollar = null;
-        if (ham["tanim"] is JsonObject anlam)
+        if (ham["tanim"] is JsonObject icTanim)
         {
             eskiYollar = JsonYardimci.MetinListesi(ham["fonksiyonlar"]);
-            ham = anlam;
+            ham = icTanim;
         }
         var t = Normallestir(ham);
         if (eskiYollar != null) t.DisaAktarimFonksiyonlari = eskiYollar;
@@ -484,42 +484,42 @@ public static partial class TanimYukleyici
 
         // liste_alanlari: belirtilmemişse işaretli alanlar, yoksa uygun ilk 6 alan
         var jListe = v["liste_alanlari"];
-        var ham4 = JsonYardimci.NullMi(jListe)
+        var listeAdaylari = JsonYardimci.NullMi(jListe)
             ? varlik.Alanlar.Where(x => x.Value.Liste == true).Select(x => x.Key).ToList() // işaretli alanlar
             : JsonYardimci.MetinListesi(jListe);
         // The automatic list columns are used only when the key is absent and no field is marked.
         // Long text, file and multi-select fields are skipped, along with fields marked liste:
         // false, and the result is capped at 6.
-        if (JsonYardimci.NullMi(jListe) && ham4.Count == 0) ham4 = varlik.Alanlar.Where(x => x.Value.Tip is not ("uzunmetin" or "dosya" or "coklusecim") && x.Value.Liste != false).Select(x => x.Key).Take(6).ToList();
-        foreach (var aa in ham4) if (!varlik.Alanlar.ContainsKey(aa)) h.Add($"{anahtar}.liste_alanlari: alan bulunamadı ('{aa}').");
+        if (JsonYardimci.NullMi(jListe) && listeAdaylari.Count == 0) listeAdaylari = varlik.Alanlar.Where(x => x.Value.Tip is not ("uzunmetin" or "dosya" or "coklusecim") && x.Value.Liste != false).Select(x => x.Key).Take(6).ToList();
+        foreach (var aa in listeAdaylari) if (!varlik.Alanlar.ContainsKey(aa)) h.Add($"{anahtar}.liste_alanlari: alan bulunamadı ('{aa}').");
         // Unknown names are reported above and then dropped, so ListeAlanlari holds only existing
         // fields.
-        varlik.ListeAlanlari = ham4.Where(varlik.Alanlar.ContainsKey).ToList();
+        varlik.ListeAlanlari = listeAdaylari.Where(varlik.Alanlar.ContainsKey).ToList();
 
         // ara_alanlari: belirtilmemişse işaretli alanlar, yoksa metinsel tipler
-        var al = v["ara_alanlari"];
-        var ham5 = JsonYardimci.NullMi(al)
+        var jAra = v["ara_alanlari"];
+        var araAdaylari = JsonYardimci.NullMi(jAra)
             ? alanlar.Where(x => x.Value.Ara == true).Select(x => x.Key).ToList() // işaretli alanlar
-            : JsonYardimci.MetinListesi(al);
-        if (JsonYardimci.NullMi(al) && ham5.Count == 0) ham5 = alanlar.Where(x => x.Value.Tip is "metin" or "plaka" or "telefon" or "eposta" or "otomatik_no" or "tckn" or "vkn" or "vkn_tckn").Select(x => x.Key).Take(6).ToList();
+            : JsonYardimci.MetinListesi(jAra);
+        if (JsonYardimci.NullMi(jAra) && araAdaylari.Count == 0) araAdaylari = alanlar.Where(x => x.Value.Tip is "metin" or "plaka" or "telefon" or "eposta" or "otomatik_no" or "tckn" or "vkn" or "vkn_tckn").Select(x => x.Key).Take(6).ToList();
         // Unknown search fields are dropped silently, with no error.
-        varlik.AraAlanlari = ham5.Where(alanlar.ContainsKey).ToList();
+        varlik.AraAlanlari = araAdaylari.Where(alanlar.ContainsKey).ToList();
 
         // filtreler: belirtilmemişse liste alanlarından seçenekli/tarihli olanlar
         var jFiltre = v["filtreler"];
-        var ham6 = JsonYardimci.NullMi(jFiltre)
+        var filtreAdaylari = JsonYardimci.NullMi(jFiltre)
             ? alanlar.Where(x => x.Value.Filtre == true).Select(x => x.Key).ToList() // işaretli alanlar
             : JsonYardimci.MetinListesi(jFiltre);
-        if (JsonYardimci.NullMi(jFiltre) && ham6.Count == 0)
+        if (JsonYardimci.NullMi(jFiltre) && filtreAdaylari.Count == 0)
         {
             foreach (var aa in varlik.ListeAlanlari)
-                if (alanlar.TryGetValue(aa, out var af) && af.Tip is "secim" or "iliski" or "evethayir" or "kullanici") ham6.Add(aa);
+                if (alanlar.TryGetValue(aa, out var af) && af.Tip is "secim" or "iliski" or "evethayir" or "kullanici") filtreAdaylari.Add(aa);
             // Up to 3 choice-like filters are kept, then at most one date filter is added, for a
             // maximum of 4.
-            ham6 = ham6.Take(3).ToList();
-            foreach (var aa in varlik.ListeAlanlari) if (alanlar.TryGetValue(aa, out var af) && af.Tip == "tarih") { ham6.Add(aa); break; }
+            filtreAdaylari = filtreAdaylari.Take(3).ToList();
+            foreach (var aa in varlik.ListeAlanlari) if (alanlar.TryGetValue(aa, out var af) && af.Tip == "tarih") { filtreAdaylari.Add(aa); break; }
         }
-        varlik.Filtreler = ham6.Where(alanlar.ContainsKey).ToList();
+        varlik.Filtreler = filtreAdaylari.Where(alanlar.ContainsKey).ToList();
 
         foreach (var (i, g) in varlik.Izinler) if (!IzinSeviyeleri.Contains(g)) h.Add($"{anahtar}.izinler.{i}: yok | oku | yaz | tam olmalı.");
         foreach (var k in varlik.Kancalar.Keys) if (!KancaAdlari.Contains(k)) h.Add($"{anahtar}.kancalar: bilinmeyen kanca '{k}' (kaydet_once, kaydet_sonra, sil_once, sil_sonra, form_once, detay_ek, liste_kosul).");

@@ -158,8 +158,8 @@ public sealed class Yedekleme
         if (!File.Exists(zipYolu)) throw new FileNotFoundException("Yedek dosyası bulunamadı.", zipYolu);
         // The zip is validated before the lock and before anything is closed or overwritten, so a
         // wrong file leaves the live data untouched.
-        using (var girdi = ZipFile.OpenRead(zipYolu))
-            if (girdi.GetEntry(VeritabaniGirdisi) is null)
+        using (var arsiv = ZipFile.OpenRead(zipYolu))
+            if (arsiv.GetEntry(VeritabaniGirdisi) is null)
                 throw new Hata("Seçilen dosya bir " + _app.Tanim.Ad + " yedeği değil (veri.db bulunamadı).");
 
         lock (_kilit)
@@ -182,8 +182,8 @@ public sealed class Yedekleme
                 // them onto the restored veri.db.
                 Sil(yol.VeritabaniDosyasi + "-wal");
                 Sil(yol.VeritabaniDosyasi + "-shm");
-                using var girdi = ZipFile.OpenRead(zipYolu);
-                foreach (var giris in girdi.Entries)
+                using var arsiv = ZipFile.OpenRead(zipYolu);
+                foreach (var giris in arsiv.Entries)
                 {
                     // Directory entries (empty Name) and the info file are not restored.
                     if (string.IsNullOrEmpty(giris.Name) || giris.FullName.Equals("yedek-bilgisi.txt", StringComparison.OrdinalIgnoreCase))
@@ -291,12 +291,12 @@ public sealed class Yedekleme
         var kullanici = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         Ekle("Dropbox", Path.Combine(kullanici, "Dropbox"));
         Ekle("Google Drive", Path.Combine(kullanici, "Google Drive"));
-        foreach (var suru in DriveInfo.GetDrives())
+        foreach (var surucu in DriveInfo.GetDrives())
             try
             {   // Masaüstü sürümü sanal sürücü olarak bağlanır; klasör adı dile göre değişebilir, sürücünün köküne bakılır.
-                if (!suru.IsReady) continue;
+                if (!surucu.IsReady) continue;
                 foreach (var ad in new[] { "My Drive", "Drive'ım", "Benim Drive'ım" })
-                    Ekle("Google Drive", Path.Combine(suru.RootDirectory.FullName, ad));
+                    Ekle("Google Drive", Path.Combine(surucu.RootDirectory.FullName, ad));
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
@@ -341,10 +341,10 @@ public sealed class Yedekleme
                 var uzanti = Path.GetExtension(dosya).ToLowerInvariant();
                 // Already compressed formats are stored as-is; compressing them again costs time
                 // and gains almost nothing.
-                var sıkıştırma = uzanti is ".jpg" or ".jpeg" or ".png" or ".webp" or ".mp4" or ".pdf" or ".zip"
+                var sikistirma = uzanti is ".jpg" or ".jpeg" or ".png" or ".webp" or ".mp4" or ".pdf" or ".zip"
                     ? CompressionLevel.NoCompression
                     : CompressionLevel.Optimal;
-                zip.CreateEntryFromFile(dosya, onek + "/" + bagil, sıkıştırma);
+                zip.CreateEntryFromFile(dosya, onek + "/" + bagil, sikistirma);
             }
             catch (IOException) { }   // kapanan/silinen dosya yedeği kesmesin
         }
