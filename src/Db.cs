@@ -438,25 +438,25 @@ public sealed class Db : IDisposable
             if (c == '"' || c == '\'' || c == '`')
             {
                 var esleyen = c;
-                int kapaniS = i + 1;
-                while (kapaniS < sql.Length)
+                int kapanis = i + 1;
+                while (kapanis < sql.Length)
                 {
-                    if (sql[kapaniS] == esleyen)
+                    if (sql[kapanis] == esleyen)
                     {
                         // İki tırnak yan yana = dizginin içi
-                        if (kapaniS + 1 < sql.Length && sql[kapaniS + 1] == esleyen)
+                        if (kapanis + 1 < sql.Length && sql[kapanis + 1] == esleyen)
                         {
-                            kapaniS += 2;
+                            kapanis += 2;
                             continue;
                         }
                         break;
                     }
-                    kapaniS++;
+                    kapanis++;
                 }
                 // An unterminated quote runs to the end of the text, with no error.
-                int kapaniE = Math.Min(kapaniS + 1, sql.Length);
-                sonuc.Append(sql, i, kapaniE - i);
-                i = kapaniE;
+                int bitis = Math.Min(kapanis + 1, sql.Length);
+                sonuc.Append(sql, i, bitis - i);
+                i = bitis;
                 continue;
             }
 
@@ -533,7 +533,7 @@ public sealed class Db : IDisposable
             long l => l,
             int i => (long)i,
             short or ushort or byte or sbyte or uint => Convert.ToInt64(d, CultureInfo.InvariantCulture),
-            ulong u when u > 9223372036854775807UL => (double)u,
+            ulong u when u > long.MaxValue => (double)u,
             ulong u => (long)u,
             decimal m => (double)m,
             double db => double.IsNaN(db) ? DBNull.Value : (object)db,

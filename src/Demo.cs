@@ -66,7 +66,7 @@ public static class Demo
     {
         // MtRand() yields 0..2147483647, so t lies in [0,1] and one draw covers the whole range.
         // For example, enAz 10, enCok 20 and t 0.5 give 15.00.
-        double t = MtRand() / 2147483647.0;
+        double t = MtRand() / (double)PhpMt.EnBuyuk;
         var sonuc = Cevir.DoubleOndalik((double)enAz + t * ((double)enCok - (double)enAz));
         // decimal rounding accepts at most 28 places, so the clamp keeps a negative or oversized
         // basamak from throwing.

@@ -213,10 +213,9 @@ public static class Cevir
     {
         if (double.IsNaN(x)) return 0;
         // 7.922816251426434E+28 is decimal.MaxValue as a double, so anything at or above it would
-        // overflow the decimal cast; new decimal(-1, -1, -1, false, 0) sets all 96 mantissa bits,
-        // which is decimal.MaxValue.
-        if (x >= 7.922816251426434E+28d) return new decimal(-1, -1, -1, false, 0);
-        if (x <= -7.922816251426434E+28d) return new decimal(-1, -1, -1, true, 0);
+        // overflow the decimal cast, and is clamped to the decimal limits.
+        if (x >= 7.922816251426434E+28d) return decimal.MaxValue;
+        if (x <= -7.922816251426434E+28d) return decimal.MinValue;
         // Magnitudes below 1E-28 are smaller than decimal's finest step at scale 28, so they
         // become 0 here instead of relying on the cast to handle them.
         if (System.Math.Abs(x) < 1E-28) return 0;
@@ -293,16 +292,16 @@ public static class Cevir
         var s = x.ToString("G14", Inv);
         var e = s.IndexOf('E');
         if (e < 0) return s;
-        var onluk = s[..e];
+        var mantis = s[..e];
         var us = s[(e + 1)..];
         // A bare mantissa such as "1" gets ".0" so 1E25 prints as "1.0E+25".
-        if (!onluk.Contains('.')) onluk += ".0";
-        var onluk_s = us.StartsWith('-') ? "-" : "+";
+        if (!mantis.Contains('.')) mantis += ".0";
+        var usIsareti = us.StartsWith('-') ? "-" : "+";
         // .NET pads the exponent with leading zeros; they are stripped, and an exponent that was
         // all zeros falls back to "0".
         us = us.TrimStart('+', '-').TrimStart('0');
         if (us.Length == 0) us = "0";
-        return onluk + "E" + onluk_s + us;
+        return mantis + "E" + usIsareti + us;
     }
 
     // ─── Tarih ────────────────────────────────────────────────────────────

@@ -3,7 +3,7 @@ namespace ALMERO.Veri;
 using System.Text;
 using ClosedXML.Excel;
 
-/// <summary>Excel / CSV ile toplu kayıt (İçe Aktarma modülü — bonus).</summary>
+/// <summary>Excel / CSV ile toplu kayıt (İçe Aktarma modülü).</summary>
 public sealed class ExcelHizmeti
 {
 	readonly Uygulama _app;
@@ -38,7 +38,7 @@ public sealed class ExcelHizmeti
 			sutun = 1;
 			ws.Cell(satir, sutun++).Value = k.Id;
 			foreach (AlanTanim a in alanlar) HucreYaz(ws.Cell(satir, sutun++), a, k[a.Anahtar], k);
-			if (Cevir.Tarih(k["olusturma"]) is { } ek) { ws.Cell(satir, sutun).Value = ek; ws.Cell(satir, sutun).Style.DateFormat.Format = "dd.mm.yyyy hh:mm"; }
+			if (Cevir.Tarih(k["olusturma"]) is { } olusturma) { ws.Cell(satir, sutun).Value = olusturma; ws.Cell(satir, sutun).Style.DateFormat.Format = "dd.mm.yyyy hh:mm"; }
 			satir++;
 		}
 		// Toplam satırı (listede toplu alan varsa): sayfadaki gözüken kayıtlar üzerinden toplanır.
@@ -434,7 +434,7 @@ public sealed class ExcelHizmeti
 		// label "Ad".
 		string Temiz(int i) => Tr.TrKucuk(basliklar[i].Trim(' ', '\t', '"', '\'', '*'));
 		// Her geçişte henüz eşleşmemiş sütunlar, henüz kullanılmamış alanlarla eşleştirilir.
-		void Ok(Func<int, AlanTanim, bool> eslesir)
+		void Gecis(Func<int, AlanTanim, bool> eslesir)
 		{
 			for (int i = 0; i < basliklar.Count; i++)
 			{
@@ -447,9 +447,9 @@ public sealed class ExcelHizmeti
 		}
 		// The passes run strictest first: label, then key, then normalized short name. An earlier
 		// pass claims a field so that a looser later pass cannot give it to another column.
-		Ok((i, a) => Temiz(i) == Tr.TrKucuk(a.Etiket));
-		Ok((i, a) => Temiz(i) == a.Anahtar);
-		Ok((i, a) => { string n = Normallestir(basliklar[i]); return n.Length > 0 && (n == Normallestir(a.Etiket) || n == Normallestir(a.Anahtar)); });
+		Gecis((i, a) => Temiz(i) == Tr.TrKucuk(a.Etiket));
+		Gecis((i, a) => Temiz(i) == a.Anahtar);
+		Gecis((i, a) => { string n = Normallestir(basliklar[i]); return n.Length > 0 && (n == Normallestir(a.Etiket) || n == Normallestir(a.Anahtar)); });
 		return eslesme;
 	}
 
@@ -520,14 +520,14 @@ public sealed class ExcelHizmeti
 		if (!gs.Contains('{') && gs != "id" && _app.Motor.KolonVar(t, gs))
 		{
 			// Önce tam eşleşme, bulunamazsa içeren arama.
-			List<object?> duz = [Tr.TrKucuk(ad.Trim())];
+			List<object?> tamParametreleri = [Tr.TrKucuk(ad.Trim())];
 			// KosulSql adds its parameters to the same list after the search value, so the list
 			// order must follow the placeholder order in the SQL.
-			string kosulSql = kosul.Bos ? string.Empty : " AND " + _app.Motor.KosulSql(t, kosul, duz);
-			if (db.Deger("SELECT id FROM " + db.Q(v) + " WHERE tr_kucuk(" + db.Q(gs) + ") = ?" + kosulSql + " LIMIT 1", duz) is { } me1) return Cevir.Tam(me1);
-			List<object?> onlu = [db.AraDegeri(ad)];
-			string kosulSql2 = kosul.Bos ? string.Empty : " AND " + _app.Motor.KosulSql(t, kosul, onlu);
-			if (db.Deger("SELECT id FROM " + db.Q(v) + " WHERE " + db.AraIfadesi(db.Q(gs)) + kosulSql2 + " LIMIT 1", onlu) is { } me2) return Cevir.Tam(me2);
+			string tamKosulSql = kosul.Bos ? string.Empty : " AND " + _app.Motor.KosulSql(t, kosul, tamParametreleri);
+			if (db.Deger("SELECT id FROM " + db.Q(v) + " WHERE tr_kucuk(" + db.Q(gs) + ") = ?" + tamKosulSql + " LIMIT 1", tamParametreleri) is { } tamId) return Cevir.Tam(tamId);
+			List<object?> araParametreleri = [db.AraDegeri(ad)];
+			string araKosulSql = kosul.Bos ? string.Empty : " AND " + _app.Motor.KosulSql(t, kosul, araParametreleri);
+			if (db.Deger("SELECT id FROM " + db.Q(v) + " WHERE " + db.AraIfadesi(db.Q(gs)) + araKosulSql + " LIMIT 1", araParametreleri) is { } icerenId) return Cevir.Tam(icerenId);
 		}
 		// Kayıtların gösterim adları üzerinden aranır.
 		string hedef = Tr.TrKucuk(ad.Trim());
@@ -542,8 +542,8 @@ public sealed class ExcelHizmeti
 	/// <paramref name="eslesme"/> verilmezse dosyayı yeniden sezer; verilirse (ayarlanmış eşlemeyle) o kullanılır.</summary>
 	public IceAktarmaOnizlemesi Onizle(string v, string dosya, int adet = 20, IReadOnlyDictionary<int, string>? eslesme = null)
 	{
-		IceAktarmaVerisi dosyayi = DosyaOkuAyrintili(dosya);
-		return OnizleIc(v, dosyayi.Basliklar, dosyayi.Satirlar, dosyayi.SatirNolari, adet, eslesme);
+		IceAktarmaVerisi okunan = DosyaOkuAyrintili(dosya);
+		return OnizleIc(v, okunan.Basliklar, okunan.Satirlar, okunan.SatirNolari, adet, eslesme);
 	}
 
 	/// <summary>Belleğe okunmuş dosyayla ön izleme (formda dosya bir kez okunup yeniden okunmaz).</summary>
@@ -626,8 +626,8 @@ public sealed class ExcelHizmeti
 	/// <paramref name="eslesme"/> verilmezse dosyayı yeniden sezer; verilirse (ayarlanmış eşlemeyle) o kullanılır.</summary>
 	public IceAktarmaSonucu IceAktar(string v, string dosya, IReadOnlyDictionary<int, string>? eslesme = null)
 	{
-		IceAktarmaVerisi dosyayi = DosyaOkuAyrintili(dosya);
-		return IceAktarIc(v, dosyayi.Basliklar, dosyayi.Satirlar, dosyayi.SatirNolari, eslesme);
+		IceAktarmaVerisi okunan = DosyaOkuAyrintili(dosya);
+		return IceAktarIc(v, okunan.Basliklar, okunan.Satirlar, okunan.SatirNolari, eslesme);
 	}
 
 	/// <summary>Belleğe okunmuş dosyayı (ör. <c>DosyaOku</c> sonucu) içe aktarır; formda dosya bir kez okunur.</summary>
@@ -685,7 +685,7 @@ public sealed class ExcelHizmeti
 	void HataRaporuYaz(IReadOnlyList<string> basliklar, IReadOnlyList<IceAktarmaHatasi> hatalilar, IReadOnlyList<string> iletiler, string dosya)
 	{
 		// When there are no failed rows, only the messages are written, as a one-column sheet.
-		if (hatalilar.Count == 0) { TabloAktar(dosya, "Hatalar", ["Hata"], iletiler.Select(h => (IReadOnlyList<object?>)new object[] { h })); return; }
+		if (hatalilar.Count == 0) { TabloAktar(dosya, "Hatalar", ["Hata"], iletiler.Select(h => new object[] { h })); return; }
 		List<string> basliklarSatiri = ["Satır", .. basliklar, "Hata"];
 		IEnumerable<IReadOnlyList<object?>> satirlar = hatalilar.Select(h =>
 		{
@@ -694,7 +694,7 @@ public sealed class ExcelHizmeti
 			List<object?> yazilan = [(long)h.SatirNo];
 			for (int i = 0; i < basliklar.Count; i++) yazilan.Add(i < h.Hucreler.Count ? h.Hucreler[i] : string.Empty);
 			yazilan.Add(h.Hata);
-			return (IReadOnlyList<object?>)yazilan;
+			return yazilan;
 		});
 		TabloAktar(dosya, "Aktarılamayan satırlar", basliklarSatiri, satirlar);
 	}

@@ -6,7 +6,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 
 /// <summary>
-/// Hesaplanmış sütun ifade motoru — PHP Veri\Ifade (özyinelemeli iniş).
+/// Hesaplanmış sütun ifade motoru (özyinelemeli iniş).
 /// #HESAPLA, #FORMUL ve grid hesaplanmış sütunu aynı motoru kullanır.
 /// </summary>
 public static class Ifade
@@ -28,7 +28,7 @@ public static class Ifade
     }
 
     public static double Hesapla(string ifade, IEnumerable<KeyValuePair<string, object?>> baglam)
-        => Hesapla(ifade, baglam is IReadOnlyDictionary<string, object?> roz ? roz : new Kayit(baglam));
+        => Hesapla(ifade, baglam is IReadOnlyDictionary<string, object?> sozluk ? sozluk : new Kayit(baglam));
 
     /// <summary>İfadede geçen değişken adları (tekrarsız).</summary>
     public static IReadOnlyList<string> Degiskenler(string ifade)
@@ -86,9 +86,9 @@ public static class Ifade
             // overflowing parts roll forward: 2024-13-01 becomes 2025-01-01 and 2024-02-30 becomes
             // 2024-03-01. Year 0 is clamped to 1. Day 0 or month 0 throws and yields 0.
             var tarih = new DateTime(Math.Max(1, yil), 1, 1).AddMonths(ay - 1).AddDays(gun - 1);
-            var tsn = tarih - new DateTime(1970, 1, 1);
+            var fark = tarih - new DateTime(1970, 1, 1);
             // Floor keeps pre-1970 dates on whole days: 1969-12-31 gives -1.
-            return Math.Floor(tsn.TotalDays); // PHP: floor(time()/86400)
+            return Math.Floor(fark.TotalDays); // PHP: floor(time()/86400)
         }
         catch (ArgumentOutOfRangeException) { return 0; }
     }
@@ -169,8 +169,8 @@ public static class Ifade
 
             // A negative digit count rounds to tens, hundreds and so on: x = 1250, basamak = -2
             // gives 12.5, rounded away from zero to 13, times 100 = 1300.
-            decimal ol = (decimal)Math.Pow(10, -basamak);
-            return (double)(Math.Round(dec / ol, 0, MidpointRounding.AwayFromZero) * ol);
+            decimal carpan = (decimal)Math.Pow(10, -basamak);
+            return (double)(Math.Round(dec / carpan, 0, MidpointRounding.AwayFromZero) * carpan);
         }
 
         // Fallback for huge values or extreme digit counts. Here x * f may itself overflow or lose
@@ -284,8 +284,7 @@ public static class Ifade
         /// <summary>(float) metin — önde geçen sayı parçasını çevirir (PHP).</summary>
         private static double PhpFloat(string metin)
         {
-            var m = Regex.Match(metin, @"^[0-9]*(\.[0-9]*)?");
-            var parca = m.Value;
+            var parca = Regex.Match(metin, @"^[0-9]*(\.[0-9]*)?").Value;
             // A lone "." or a token with no digits gives 0. A trailing dot is dropped and a
             // leading dot gets a zero: "5." becomes 5 and ".5" becomes 0.5.
             if (parca.Length == 0 || parca == ".") return 0;

@@ -132,8 +132,7 @@ public sealed class Kimlik
 
     public void OturumAc(long kullaniciId)
     {
-        var kul = KullaniciSatiri(kullaniciId) ?? throw new Hata("Kullanıcı bulunamadı.");
-        OturumAc(kul);
+        OturumAc(KullaniciSatiri(kullaniciId) ?? throw new Hata("Kullanıcı bulunamadı."));
     }
 
     public void Cikis()
@@ -326,10 +325,10 @@ public sealed class Kimlik
         try
         {
             var tuz = Convert.FromBase64String(parca[2]);
-            var bekleme = Convert.FromBase64String(parca[3]);
+            var beklenen = Convert.FromBase64String(parca[3]);
             // The derived length follows the stored hash, so hashes of any length still verify.
-            var ozet = Rfc2898DeriveBytes.Pbkdf2(sifre, tuz, tur, HashAlgorithmName.SHA256, bekleme.Length);
-            return CryptographicOperations.FixedTimeEquals(bekleme, ozet); // sabit zamanlı: süre özeti sızdırmaz
+            var ozet = Rfc2898DeriveBytes.Pbkdf2(sifre, tuz, tur, HashAlgorithmName.SHA256, beklenen.Length);
+            return CryptographicOperations.FixedTimeEquals(beklenen, ozet); // sabit zamanlı: süre özeti sızdırmaz
         }
         catch (FormatException)
         {
@@ -382,11 +381,11 @@ public sealed class Kimlik
         // Çakışma: önce e-posta, sonra kullanıcı adı.
         if (eposta is not null)
         {
-            var varMi = db.Deger("SELECT id FROM sistem_kullanici WHERE eposta = ?", eposta);
-            if (varMi is not null)
+            var mevcutId = db.Deger("SELECT id FROM sistem_kullanici WHERE eposta = ?", eposta);
+            if (mevcutId is not null)
             {
                 // An existing e-mail returns that user's id without checking the password or role.
-                return varMi.Tam(); // aynı kişi tekrar giriş yaptı
+                return mevcutId.Tam(); // aynı kişi tekrar giriş yaptı
             }
         }
 
@@ -642,14 +641,14 @@ public sealed class Kimlik
 
     public List<Kayit> TumKullanicilar()
     {
-        var kul = _app.Db.Satirlar("SELECT * FROM sistem_kullanici ORDER BY aktif DESC, ad");
-        foreach (var k in kul)
+        var kullanicilar = _app.Db.Satirlar("SELECT * FROM sistem_kullanici ORDER BY aktif DESC, ad");
+        foreach (var k in kullanicilar)
         {
             // Hashes are removed from rows before they leave this class.
             k.Remove("sifre");
         }
 
-        return kul;
+        return kullanicilar;
     }
 
     public string RolAdi(string rol) => rol is null ? string.Empty : (_app.Tanim.Roller.TryGetValue(rol, out var ad) ? ad : rol);

@@ -198,8 +198,8 @@ public sealed class Motor
             case ":hafta_basi": return Tr.HaftaBasi(n);
             // Starting from the 1st before subtracting a month avoids end-of-month clamping; on 31
             // March this gives 1 February.
-            case ":gecen_ay_basi": var gb = new DateTime(n.Year, n.Month, 1).AddMonths(-1);    return Tr.AyBasi(gb);
-            case ":gecen_ay_sonu": var gs = new DateTime(n.Year, n.Month, 1).AddMonths(-1);    return Tr.AySonu(gs);
+            case ":gecen_ay_basi": return Tr.AyBasi(new DateTime(n.Year, n.Month, 1).AddMonths(-1));
+            case ":gecen_ay_sonu": return Tr.AySonu(new DateTime(n.Year, n.Month, 1).AddMonths(-1));
             // With no signed-in user this resolves to 0, which matches no user id.
             case ":kullanici": return _app.Kimlik.Kullanici?.Id ?? 0L;
         }
@@ -224,9 +224,9 @@ public sealed class Motor
         {
             var s = alan.Trim();
             if (s.Length == 0) continue;
-            var prs = Regex.Split(s, @"\s+");
-            var ad = prs[0].ToLowerInvariant();
-            var yon = prs.Length > 1 && prs[1].Equals("DESC", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
+            var parcalar = Regex.Split(s, @"\s+");
+            var ad = parcalar[0].ToLowerInvariant();
+            var yon = parcalar.Length > 1 && parcalar[1].Equals("DESC", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
             // Unknown or virtual columns are dropped rather than rejected, and anything after the
             // second word is ignored; "adi foo" sorts ascending.
             if (KolonVar(t, ad)) p.Add(Db.Q(ad) + " " + yon);
@@ -254,7 +254,7 @@ public sealed class Motor
         // A field with a viewer-role list accepts the submitted value only when it is not the
         // masked placeholder, so a form that echoes back a masked value leaves the stored value
         // untouched; unknown or non-stored keys are silently dropped.
-        foreach (var (k, v2) in veri ?? Enumerable.Empty<KeyValuePair<string, object?>>()) if (saklanan.TryGetValue(k, out var a)) if ((a.GorurRoller is not { Count: > 0 }) || !Alan.MaskeliMi(v2)) girdi[a.Anahtar] = Alan.GirdidenAl(a, v2);
+        foreach (var (k, deger) in veri ?? Enumerable.Empty<KeyValuePair<string, object?>>()) if (saklanan.TryGetValue(k, out var a)) if ((a.GorurRoller is not { Count: > 0 }) || !Alan.MaskeliMi(deger)) girdi[a.Anahtar] = Alan.GirdidenAl(a, deger);
         // On update only the stored columns of the old row are carried over and the input
         // overrides them, so virtual values read by Bul never flow back into the write.
         var kayit = eski != null ? eski.Sec(saklanan.Keys).Birlestir(girdi) : girdi;
@@ -273,9 +273,8 @@ public sealed class Motor
         List<Kayit>? kalemSatirlari = null;
         if (t.Kalemler is { } kd && kalemler != null)
         {
-            var (kst, kd2) = KalemleriHazirla(t, kalemler);
-            kalemSatirlari = kst;
-            foreach (var x in kd2) dogEtiketler.TryAdd(x.Key, x.Value);
+            (kalemSatirlari, var kalemHatalari) = KalemleriHazirla(t, kalemler);
+            foreach (var x in kalemHatalari) dogEtiketler.TryAdd(x.Key, x.Value);
             foreach (var (ust, altAlan) in kd.Toplamlar)
             {
                 // Parent totals are recomputed from the prepared item rows before formulas run, so
@@ -292,12 +291,12 @@ public sealed class Motor
         // returns a replacement record they run again, so the hook cannot leave a formula field
         // out of step with its inputs.
         FormulHesapla(t, kayit); // formül alanları önceden hesaplanır
-        var doz = D.KaydetOnceFn(v);
-        if (doz != null)
+        var onceFn = D.KaydetOnceFn(v);
+        if (onceFn != null)
         {
             // The hook gets copies, so changes it makes to its arguments have no effect; only a
             // returned record replaces the one being saved.
-            var d = doz(kayit.Kopya(), eski?.Kopya(), _app, KopyaListe(kalemSatirlari));
+            var d = onceFn(kayit.Kopya(), eski?.Kopya(), _app, KopyaListe(kalemSatirlari));
             if (d != null) { kayit = d; FormulHesapla(t, kayit); } // değişen alanlara göre formüller yeniden hesaplanır
         }
         // Type normalization runs after the hook, so whatever the hook returns is coerced the same
@@ -314,34 +313,34 @@ public sealed class Motor
         // transaction, so an exception in the after-save hook rolls back the whole save.
         var sonId = Db.Islem(() =>
         {
-            var il = Tr.Simdi();
+            var simdi = Tr.Simdi();
             var kv = new Kayit();
             foreach (var (alan, a) in saklanan) if (kayit.ContainsKey(alan)) kv[alan] = DbDegeri(a, kayit[alan]);
-            long ilimId;
+            long kayitId;
             if (eski == null)
             {
                 // A number is generated only for an empty numbering field, so a value given in the
                 // input or set by the hook is kept.
                 foreach (var (alan, a) in saklanan) if (a.Tip == "otomatik_no" && kv[alan] == null) kv[alan] = OtomatikNo(v, a);
-                kv["olusturma"] = il;
-                kv["guncelleme"] = il;
+                kv["olusturma"] = simdi;
+                kv["guncelleme"] = simdi;
                 kv["olusturan_id"] = _app.Kimlik.Kullanici?.Id;
-                ilimId = Db.Ekle(v, kv);
+                kayitId = Db.Ekle(v, kv);
             }
             else
             {
-                kv["guncelleme"] = il;
+                kv["guncelleme"] = simdi;
                 Db.Guncelle(v, kv, id!.Value);
-                ilimId = id.Value;
+                kayitId = id.Value;
             }
-            if (kalemSatirlari != null) KalemleriEsitle(t, ilimId, kalemSatirlari);
+            if (kalemSatirlari != null) KalemleriEsitle(t, kayitId, kalemSatirlari);
             // The display-name cache is cleared before re-reading, so names built from the new
             // values are not served stale by the hook or the audit entry.
             OnbellekTemizle();
-            var yeni = Bul(v, ilimId)!;
+            var yeni = Bul(v, kayitId)!;
             D.KaydetSonraFn(v)?.Invoke(yeni.Kopya(), eski?.Kopya(), _app, KopyaListe(kalemSatirlari));
-            if (secenek.Denetim) _app.KayitEkle(eski != null ? "guncelle" : "ekle", v, ilimId, eski != null ? FarkOzeti(t, eski, yeni) : GorunumAdi(v, yeni));
-            return ilimId;
+            if (secenek.Denetim) _app.KayitEkle(eski != null ? "guncelle" : "ekle", v, kayitId, eski != null ? FarkOzeti(t, eski, yeni) : GorunumAdi(v, yeni));
+            return kayitId;
         });
         // The notification is sent after the transaction commits and only for new records, so a
         // rolled-back save never notifies.
@@ -418,11 +417,11 @@ public sealed class Motor
             // An incoming id is updated only if it already belongs to this parent; an id from
             // another parent's rows, or a deleted one, is inserted as a new row instead of taking
             // over that row.
-            if (sid is long len && mevcut.Contains(len))
+            if (sid is long satirId && mevcut.Contains(satirId))
             {
                 veri["guncelleme"] = simdi;
-                Db.Guncelle(kt, veri, len);
-                kalan.Add(len);
+                Db.Guncelle(kt, veri, satirId);
+                kalan.Add(satirId);
             }
             else
             {
@@ -508,7 +507,7 @@ public sealed class Motor
         {
             // Whole numbers round half away from zero (2.5 → 3, -2.5 → -3); a result outside the
             // long range becomes 0.
-            case "sayi": var ytam = Math.Round(sonuc, 0, MidpointRounding.AwayFromZero); return ytam is >= long.MinValue and <= long.MaxValue ? (decimal)(long)ytam : 0m;
+            case "sayi": var yuvarlanmis = Math.Round(sonuc, 0, MidpointRounding.AwayFromZero); return yuvarlanmis is >= long.MinValue and <= long.MaxValue ? (decimal)(long)yuvarlanmis : 0m;
             case "para": return Math.Round(sonuc, 2, MidpointRounding.AwayFromZero);
             // Digit counts are clamped to 0..28, the range Math.Round accepts for decimal; percent
             // defaults to 2 digits and other types to 4.
@@ -700,10 +699,10 @@ public sealed class Motor
         foreach (var (alan, a) in t.Alanlar)
             if (!a.Sanal && a.Tip is not ("dosya" or "resim"))
             {
-                var oncek = eski[alan];
+                var onceki = eski[alan];
                 var simdiki = yeni[alan];
-                if (Cevir.AyniMi(oncek, simdiki)) continue;
-                parcalar.Add(a.Etiket + ": " + Tr.Kisalt(Alan.Goster(a, oncek, _app), 40) + " → " + Tr.Kisalt(Alan.Goster(a, simdiki, _app), 40));
+                if (Cevir.AyniMi(onceki, simdiki)) continue;
+                parcalar.Add(a.Etiket + ": " + Tr.Kisalt(Alan.Goster(a, onceki, _app), 40) + " → " + Tr.Kisalt(Alan.Goster(a, simdiki, _app), 40));
                 // At most eight changed fields are listed, followed by an ellipsis; file and image
                 // fields are never compared.
                 if (parcalar.Count >= 8) { parcalar.Add("…"); break; }
@@ -776,29 +775,29 @@ public sealed class Motor
             [..p]).Select(r => SanalEkle(t, r)).ToList();
         var toplamlar = new Dictionary<string, decimal>(StringComparer.Ordinal);
         var toplamDovizleri = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var tam in t.ListeAlanlari)
+        foreach (var alan in t.ListeAlanlari)
         {
-            var a = t.Alanlar[tam];
+            var a = t.Alanlar[alan];
             if (!a.Toplam || a.Sanal || !a.Sayisal) continue;
-            toplamlar[tam] = Db.DegerOndalik($"SELECT COALESCE(SUM({Db.Q(tam)}),0) FROM {Db.Q(v)} WHERE {sql}", [..p]);
+            toplamlar[alan] = Db.DegerOndalik($"SELECT COALESCE(SUM({Db.Q(alan)}),0) FROM {Db.Q(v)} WHERE {sql}", [..p]);
             if (a.Tip == "para" && !string.IsNullOrEmpty(a.DovizAlani) && KolonVar(t, a.DovizAlani))
             {
                 // Up to three distinct currencies among non-zero rows are fetched; one gives its
                 // symbol, none gives the field's symbol (₺ by default), and two or more give null
                 // to mark a mixed total.
                 var simgeler = Db.Satirlar(
-                    $"SELECT DISTINCT {Db.Q(a.DovizAlani)} AS d FROM {Db.Q(v)} WHERE ({sql}) AND {Db.Q(tam)} IS NOT NULL AND {Db.Q(tam)} <> 0 LIMIT 3",
+                    $"SELECT DISTINCT {Db.Q(a.DovizAlani)} AS d FROM {Db.Q(v)} WHERE ({sql}) AND {Db.Q(alan)} IS NOT NULL AND {Db.Q(alan)} <> 0 LIMIT 3",
                     [..p])
                     .Select(r => Tr.DovizSimgesi(Cevir.Metin(r["d"])!))
                     .Distinct()
                     .ToList();
-                toplamDovizleri[tam] = simgeler.Count == 1 ? simgeler[0] : simgeler.Count == 0 ? (a.Simge ?? "₺") : null;
+                toplamDovizleri[alan] = simgeler.Count == 1 ? simgeler[0] : simgeler.Count == 0 ? (a.Simge ?? "₺") : null;
             }
         }
         // Satır rengi: varlığın renk işlevi varsa sayfadaki kayıtlar için hesaplanır.
         var renkler = new Dictionary<long, string>();
-        if (D.SatirRengiFn(v) is { } rof)
-            foreach (var k in kayitlar) { var rk = rof(k, _app); if (!string.IsNullOrEmpty(rk)) renkler[k.Id] = rk!; }
+        if (D.SatirRengiFn(v) is { } renkFn)
+            foreach (var k in kayitlar) { var renk = renkFn(k, _app); if (!string.IsNullOrEmpty(renk)) renkler[k.Id] = renk!; }
         return new ListeSonucu { Varlik = t, Kayitlar = kayitlar, Toplam = toplam, Sayfa = sayfa, SayfaSayisi = sayfaSayisi, Adet = adet, Siralama = sirala, Toplamlar = toplamlar, ToplamDovizleri = toplamDovizleri, SatirRenkleri = renkler };
     }
     /// <summary>Varlık ayarı: satıra arka plan rengi.</summary>
@@ -821,15 +820,15 @@ public sealed class Motor
         var kosul = Kosul.Kesisim(a.IliskiKosul, ErisimKosulu(hedef));
         var toplam = Say(hedef, kosul);
         var mevcut = Cevir.TamVeyaNull(mevcutDeger);
-        var idsiz = a.Doldur is { Count: > 0 };
+        var doldurur = a.Doldur is { Count: > 0 };
         // Above 400 options the form switches to search, unless the field fills other fields from
         // the choice and so needs the full option rows; the current value is still offered so the
         // field does not appear empty.
-        if (toplam > 400 && !idsiz)
+        if (toplam > 400 && !doldurur)
         {
-            var bos = new List<IliskiSecenegi>();
-            if (mevcut > 0) bos.Add(new IliskiSecenegi(mevcut!.Value, GorunumAdi(hedef, mevcut.Value)));
-            return new IliskiListesi(true, bos, toplam);
+            var secenekler = new List<IliskiSecenegi>();
+            if (mevcut > 0) secenekler.Add(new IliskiSecenegi(mevcut!.Value, GorunumAdi(hedef, mevcut.Value)));
+            return new IliskiListesi(true, secenekler, toplam);
         }
         var ht = _app.Varlik(hedef);
         var sonuc = Listele(hedef, kosul, ht.Sirala, 1000).Select(k => new IliskiSecenegi(k.Id, GorunumAdi(hedef, k), k)).ToList();
@@ -875,8 +874,8 @@ public sealed class Motor
         return gruplar;
     }
     /// <summary>Kalem satırı sütunları: sira, bağlantı alanı, sanal ve formdan gizli alanlar hariç.</summary>
-    public List<AlanTanim> KalemSutunlari(VarlikTanim ct, string baglanti) =>
-        ct.Alanlar.Values.Where(a => !a.Sanal && !a.FormdanGizle && a.Anahtar != baglanti && a.Anahtar != "sira").ToList();
+    public List<AlanTanim> KalemSutunlari(VarlikTanim kt, string baglanti) =>
+        kt.Alanlar.Values.Where(a => !a.Sanal && !a.FormdanGizle && a.Anahtar != baglanti && a.Anahtar != "sira").ToList();
 
     public FormVerisi FormHazirla(string v, long? id = null, IEnumerable<KeyValuePair<string, object?>>? onDegerler = null)
     {
@@ -899,8 +898,8 @@ public sealed class Motor
                 if (!a.Sanal && on.ContainsKey(alan) && on[alan] != null && !Cevir.ListeMi(on[alan])) kayit[alan] = Alan.GirdidenAl(a, on[alan]);
                 else if (!a.Sanal && VarsayilanVar(a)) kayit[alan] = VarsayilanCoz(a);
         }
-        var doz = D.FormOnceFn(v);
-        if (doz != null) { var d = doz(kayit.Kopya(), _app, id); if (d != null) kayit = d; }
+        var onceFn = D.FormOnceFn(v);
+        if (onceFn != null) { var d = onceFn(kayit.Kopya(), _app, id); if (d != null) kayit = d; }
         FormulHesapla(t, kayit);
         var kalemler = id is { } kid && t.Kalemler != null ? Kalemler(v, kid) : new List<Kayit>();
         // The title reads the record again after the form hook, so it reflects stored values
@@ -996,8 +995,8 @@ public sealed class Motor
         var sonuc = new List<IslemTanim>();
         foreach (var d in t.Islemler)
         {
-            var kosula = D.IslemKosuluFn(v, d.Sira);
-            if (kosula != null && !kosula(kayit, _app)) continue;
+            var kosul = D.IslemKosuluFn(v, d.Sira);
+            if (kosul != null && !kosul(kayit, _app)) continue;
             // An action without a role list is visible to every role.
             if (d.Roller != null && !_app.Kimlik.RolIzinli(d.Roller)) continue;
             sonuc.Add(d);

@@ -390,10 +390,7 @@ public sealed class OzTest
             }
             if (RolEkranTestleri is not null)
             {
-                // The loop variable is copied into a local so the lambda captures this role's
-                // value.
-                var rol0 = rol;
-                Adim("Rol " + rol + " arayüz", () => RolEkranTestleri(new OzTestBaglami(this, app), rol0));
+                Adim("Rol " + rol + " arayüz", () => RolEkranTestleri(new OzTestBaglami(this, app), rol));
             }
         }
 

@@ -148,22 +148,22 @@ public static class Tr
              .Replace("TL", string.Empty).Replace("tl", string.Empty).Replace("%", string.Empty);
         if (d.Length == 0) return null;
 
-        int lastC = d.LastIndexOf(',');
-        int lastD = d.LastIndexOf('.');
-        if (lastC >= 0 && lastD >= 0)
+        int sonVirgul = d.LastIndexOf(',');
+        int sonNokta = d.LastIndexOf('.');
+        if (sonVirgul >= 0 && sonNokta >= 0)
         {
             // When both separators appear, the one that comes last is the decimal point.
-            d = lastC > lastD
+            d = sonVirgul > sonNokta
                 ? d.Replace(".", string.Empty).Replace(',', '.')  // TR: 1.234,56
                 : d.Replace(",", string.Empty);                   // INV: 1,234.56
         }
-        else if (lastC >= 0)
+        else if (sonVirgul >= 0)
         {
             // Several commas mean grouping ("1,234,567" becomes 1234567). A single comma is a
             // decimal point, so "1,234" becomes 1.234.
             d = d.Count(ch => ch == ',') > 1 ? d.Replace(",", string.Empty) : d.Replace(',', '.');
         }
-        else if (lastD >= 0 && Regex.IsMatch(d, @"^-?[0-9]{1,3}(\.[0-9]{3})+$"))
+        else if (sonNokta >= 0 && Regex.IsMatch(d, @"^-?[0-9]{1,3}(\.[0-9]{3})+$"))
         {
             d = d.Replace(".", string.Empty); // INV gruplama: 1.234.567
         }
@@ -243,11 +243,11 @@ public static class Tr
     public static string Yaziyla(object? tutar)
     {
         decimal sayi = System.Math.Round(Cevir.Ondalik(tutar), 2, MidpointRounding.AwayFromZero);
-        decimal tam = System.Math.Abs(sayi);
-        long l = (long)decimal.Floor(tam);
+        decimal mutlak = System.Math.Abs(sayi);
+        long l = (long)decimal.Floor(mutlak);
         // The kuruş are taken after rounding to two places. For example, 12.345 becomes 12.35,
         // giving l=12 and k=35.
-        int k = (int)System.Math.Round((tam - l) * 100m, MidpointRounding.AwayFromZero);
+        int k = (int)System.Math.Round((mutlak - l) * 100m, MidpointRounding.AwayFromZero);
         string lira = (l == 0 ? "sıfır" : YaziylaTam(l)) + " lira";
         if (k > 0) lira += " " + YaziylaTam(k) + " kuruş";
         return (sayi < 0 ? "eksi " : string.Empty) + lira;
@@ -256,13 +256,13 @@ public static class Tr
     /// <summary>TR sayı yazıyla (trilyona kadar); eksi için mutlak değer alınır.</summary>
     public static string YaziylaTam(long n)
     {
-        string[] z = { "", "bir", "iki", "üç", "dört", "beş", "altı", "yedi", "sekiz", "dokuz" };
-        string[] on = { "", "on", "yirmi", "otuz", "kırk", "elli", "altmış", "yetmiş", "seksen", "doksan" };
-        string[] up = { "", "bin", "milyon", "milyar", "trilyon" };
+        string[] birler = { "", "bir", "iki", "üç", "dört", "beş", "altı", "yedi", "sekiz", "dokuz" };
+        string[] onlar = { "", "on", "yirmi", "otuz", "kırk", "elli", "altmış", "yetmiş", "seksen", "doksan" };
+        string[] binlikler = { "", "bin", "milyon", "milyar", "trilyon" };
         if (n == 0) return "sıfır";
         if (n < 0) n = -n;
         var p = new System.Collections.Generic.List<string>();
-        for (int g = 0; n > 0 && g < up.Length; n /= 1000, g++)
+        for (int g = 0; n > 0 && g < binlikler.Length; n /= 1000, g++)
         {
             int v = (int)(n % 1000);
             if (v > 0)
@@ -270,11 +270,11 @@ public static class Tr
                 int y = v / 100, o = v % 100 / 10, b = v % 10;
                 // The digit before "yüz" is written only when it is above 1, so 100 reads "yüz"
                 // and 200 reads "iki yüz".
-                string s = (y > 1 ? z[y] + " " : "") + (y > 0 ? "yüz " : "") + (o > 0 ? on[o] + " " : "") + (b > 0 ? z[b] + " " : "");
+                string s = (y > 1 ? birler[y] + " " : "") + (y > 0 ? "yüz " : "") + (o > 0 ? onlar[o] + " " : "") + (b > 0 ? birler[b] + " " : "");
                 // The thousands group with value 1 reads "bin", not "bir bin". For example, 1001
                 // gives "bin bir".
                 if (g == 1 && v == 1) s = string.Empty; // "bin" (bir değil)
-                p.Add((s + up[g]).Trim());
+                p.Add((s + binlikler[g]).Trim());
             }
         }
         p.Reverse();
@@ -295,9 +295,9 @@ public static class Tr
         int tek = d[0] + d[2] + d[4] + d[6] + d[8], cift = d[1] + d[3] + d[5] + d[7];
         // Tenth digit: (7 × sum of odd-position digits − sum of even-position digits) mod 10. C# %
         // keeps the sign of a negative difference, so the next line lifts it into 0–9.
-        int o10 = ((tek * 7) - cift) % 10;
-        if (o10 < 0) o10 += 10;
-        if (o10 != d[9]) return false;
+        int onuncuHane = ((tek * 7) - cift) % 10;
+        if (onuncuHane < 0) onuncuHane += 10;
+        if (onuncuHane != d[9]) return false;
         // The eleventh digit is the sum of the first ten digits, mod 10.
         return (d.Take(10).Sum() % 10) == d[10];
     }
@@ -342,13 +342,13 @@ public static class Tr
         // than the IBAN itself.
         foreach (char ch in dizgi) sayi.Append(char.IsLetter(ch) ? ((ch - 'A') + 10).ToString(Inv) : ch.ToString());
         long m = 0;
-        string sart = sayi.ToString();
+        string rakamlar = sayi.ToString();
         // The remainder is at most 96, so prepending it to a 7-digit block gives at most 9 digits
         // and always fits in a long. Each step applies "mod 97" to the running value, which gives
         // the same result as taking mod 97 of the whole digit string at once.
-        for (int i = 0; i < sart.Length; i += 7)
+        for (int i = 0; i < rakamlar.Length; i += 7)
         {
-            string blok = sart.Substring(i, System.Math.Min(7, sart.Length - i));
+            string blok = rakamlar.Substring(i, System.Math.Min(7, rakamlar.Length - i));
             m = long.Parse(m.ToString(Inv) + blok, Inv) % 97;
         }
         return m == 1;
@@ -475,9 +475,9 @@ public static class Tr
         string s = Cevir.Metin(d);
         // Trying the first 10 characters lets a timestamp string with extra trailing text still
         // yield its date part. If that fails, the whole text is tried.
-        var ok = TarihCoz(s.Length >= 10 ? s[0..10] : s) ?? TarihCoz(s);
-        if (!ok.HasValue) throw new System.FormatException("Tarih çözülemedi: " + s);
-        return ok.Value.Date;
+        var cozulen = TarihCoz(s.Length >= 10 ? s[0..10] : s) ?? TarihCoz(s);
+        if (!cozulen.HasValue) throw new System.FormatException("Tarih çözülemedi: " + s);
+        return cozulen.Value.Date;
     }
 
     /// <summary><paramref name="miktar"/> <paramref name="birim"/> ekle (day/week/month/year/hour/minute/second; Türkçe adlar da geçerli). Ay taşmasında gün sonraki aya taşar: 31 Ocak + 1 ay = 2/3 Mart.</summary>
@@ -509,8 +509,8 @@ public static class Tr
     {
         // The year and month are merged into one month count, so any month offset, including
         // negative or above 12, normalises in a single division.
-        int yam = yil * 12 + (ay - 1);
-        int y = yam / 12, m = yam % 12 + 1;
+        int toplamAy = yil * 12 + (ay - 1);
+        int y = toplamAy / 12, m = toplamAy % 12 + 1;
         // C# integer division truncates toward zero, so a negative month count needs this
         // correction to land in months 1–12.
         if (m <= 0) { m += 12; y -= 1; }
@@ -568,7 +568,7 @@ public static class Tr
                 case 's': sb.Append(t.Second.ToString("00", Inv)); break;
                 // One tick is 100 ns. The sub-second ticks divided by 10 give microseconds, padded
                 // to six digits.
-                case 'u': sb.Append((((t.Ticks % 10000000) / 10).ToString("000000", Inv))); break;
+                case 'u': sb.Append((((t.Ticks % System.TimeSpan.TicksPerSecond) / 10).ToString("000000", Inv))); break;
                 case 'v': sb.Append(t.Millisecond.ToString("000", Inv)); break;
                 // Saat dilimi/Unix/ISO belirteçleri (yerel saat dilimi).
                 case 'e': sb.Append(System.TimeZoneInfo.Local.Id); break;
