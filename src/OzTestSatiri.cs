@@ -1,5 +1,5 @@
 namespace ALMERO.Veri;
 
 /// <summary>Bir özdenetim satırı.</summary>
-/// <param name="Durum">tamam | dikkat | hata.</param>
+/// <param name="Durum">ok | uyari | hata.</param>
 public sealed record OzTestSatiri(string Durum, string Baslik, string Mesaj);

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace ALMERO.Veri;
 
-// Tanım ağacının sınıflaştırılmış karşılığı — `json_oku.py`/`_python/tanim.py` 1:1.
+// Tanım ağacının sınıflaştırılmış karşılığı.
 // Tüketiciler doğal formu varsaymasın diye tek noktadan tüketilebilir hâle getirilir.
 
 /// <summary>
@@ -146,9 +146,6 @@ public sealed class AlanTanim : TanimOgesi
     /// <summary>Alanın sığ kopyası — Python <c>dataclasses.replace(...)</c>.</summary>
     public AlanTanim Kopya() => (AlanTanim)MemberwiseClone();
 
-    /// <remarks>
-    /// → Python: <c>Tanim.py::__repr__</c>
-    /// </remarks>
     public override string ToString() => $"{Anahtar} ({Tip})";
 }
 
@@ -208,9 +205,7 @@ public sealed class VarlikTanim : TanimOgesi
     public bool Bildir { get; set; }
     public bool Silinemez { get; set; }
     public bool SaltOkunur { get; set; }
-    /// <summary>Python <c>kalem_ust</c>.</summary>
     public string? KalemUst { get; set; }
-    /// <summary>Python <c>kalem_baglanti</c>.</summary>
     public string? KalemBaglanti { get; set; }
     /// <summary>Yeni kayıt düğmesinin etiketi; yoksa "Yeni " + tekil ad.</summary>
     public string? YeniEtiketi { get; set; }
@@ -232,16 +227,12 @@ public sealed class VarlikTanim : TanimOgesi
     /// <summary>Yeni kayıt düğmesinin metni.</summary>
     public string YeniMetni => YeniEtiketi ?? "Yeni " + Tr.TrKucuk(Tekil);
 
-    /// <remarks>
-    /// → Python: <c>Tanim.py::__repr__</c>
-    /// </remarks>
     public override string ToString() => Anahtar;
 }
 
 /// <summary>Pano kutusu.</summary>
 public sealed class PanoOge : TanimOgesi
 {
-    /// <summary>Python <c>sira</c>.</summary>
     public int Sira { get; set; }
     public string Tip { get; set; } = "sayi";
     public string Baslik { get; set; } = string.Empty;
@@ -266,7 +257,6 @@ public sealed class PanoOge : TanimOgesi
 public sealed class RaporTanim : TanimOgesi
 {
     public string Anahtar { get; set; } = string.Empty;
-    /// <summary>Python <c>baslik</c>.</summary>
     public string Baslik { get; set; } = string.Empty;
     public string Ikon { get; set; } = "grafik";
     public string Aciklama { get; set; } = string.Empty;
@@ -289,7 +279,6 @@ public sealed class RaporTanim : TanimOgesi
 /// <summary>Özel sayfa tanımı.</summary>
 public sealed class SayfaTanim : TanimOgesi
 {
-    /// <summary>Python <c>dosya</c>.</summary>
     public string? Dosya { get; set; }
     public string Anahtar { get; set; } = string.Empty;
     public string Baslik { get; set; } = string.Empty;
@@ -306,7 +295,6 @@ public sealed class BelgeTanim : TanimOgesi
     public string Baslik { get; set; } = string.Empty;
     public string? Varlik { get; set; }
     public FnIsareti? Sablon { get; set; }
-    /// <summary>Python <c>dosya</c>.</summary>
     public string? Dosya { get; set; }
     public FnIsareti? Kosul { get; set; }
     public List<string>? Roller { get; set; }
@@ -322,9 +310,6 @@ public sealed class MenuOgeTanim : TanimOgesi
     public List<string>? Roller { get; set; }
     public bool YeniSekme { get; set; }
 
-    /// <remarks>
-    /// → Python: <c>Tanim.py::__repr__</c>
-    /// </remarks>
     public override string ToString() => Anahtar ?? Etiket ?? "?";
 }
 

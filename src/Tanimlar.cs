@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace ALMERO.Veri;
 
-// Tanım modeli + N-kapı türetmesi — `json_oku.py`/`_python/tanim.py` 1:1.
+// Tanım modeli + N-kapı türetmesi.
 //
 // Tanımlar "bir kez türetilmiş" durumda gelir (sözlük anahtarları, önerilen
 // değerler, kalemler üst-referansı, expr `$col`/`$alt` bağlamaları, hesaplananların
@@ -40,9 +40,6 @@ internal static class JsonYardimci
     /// json_oku._truthy ile aynı: null/false/0/""/"0"/[]/{} false; True/dolu
     /// metin/dolu kap/diğer sayılar true.
     /// </summary>
-    /// <remarks>
-    /// → Python: <c>json_oku._truthy</c>.
-    /// </remarks>
     public static bool Bool(JsonNode? n)
     {
         // Empty arrays and objects are false and any non-empty one is true, whatever it holds. So
@@ -124,7 +121,6 @@ internal static class JsonYardimci
 
     /// <summary>Python'daki <c>_tam(x)</c>'ın karşılığı
     /// (<c>except (TypeError, ValueError): return None</c>).</summary>
-    /// <remarks>→ Python: <c>tanim.py::_tam</c>.</remarks>
     public static int? Tam(JsonNode? n)
     {
         if (n is not JsonValue v) return null;
@@ -178,7 +174,7 @@ internal static class JsonYardimci
     }
 
     /// <remarks>
-    /// → Python: <c>tanim.py::_ondalik(v)</c>; önce decimal, olmazsa double üzerinden.
+    /// Önce decimal, olmazsa double üzerinden.
     /// </remarks>
     private static decimal Ondalik(JsonValue v)
     {
@@ -216,7 +212,6 @@ internal static class JsonYardimci
     /// <param name="n">Ağaç düğümü; null → null.</param>
     /// <param name="fnYolu">Kökten geçerli noktalı anahtar yolu.</param>
     /// <returns>$fn → <see cref="FnIsareti"/>; nesne → sıralı sözlük; dizi → liste; sayı → int-else-float ayrımı; null → null.</returns>
-    /// <remarks>→ Python: <c>tanim.py::_deger</c>.</remarks>
     public static object? Deger(JsonNode? n, string? fnYolu = null)
     {
         switch (n)
@@ -250,7 +245,6 @@ internal static class JsonYardimci
 
     /// <summary>Python'daki <c>_ogeler</c>'ın karşılığı — dizi verilirse anahtarlar
     /// "0","1",...; tekil değer "0" anahtarıyla; değilse sıralı nesne.</summary>
-    /// <remarks>→ Python: <c>tanim.py::_ogeler</c>.</remarks>
     public static List<KeyValuePair<string, JsonNode?>> Ogeler(JsonNode? n)
     {
         var r = new List<KeyValuePair<string, JsonNode?>>();
@@ -273,7 +267,6 @@ internal static class JsonYardimci
     }
 
     /// <summary>Python'daki <c>_liste</c>'in karşılığı.</summary>
-    /// <remarks>→ Python: <c>tanim.py::_liste</c>.</remarks>
     public static List<JsonNode?> Liste(JsonNode? n) => Ogeler(n).Select(kv => kv.Value).ToList();
 
     /// <summary>Metne çevrilemeyenleri atlar — Python'daki <c>_str(x)</c>'in
@@ -283,7 +276,6 @@ internal static class JsonYardimci
 
     /// <summary>Python'daki <c>_str_liste</c>: düğüm yoksa ya da null ise null,
     /// aksi halde <see cref="MetinListesi"/>.</summary>
-    /// <remarks>→ Python: <c>tanim.py::_str_liste</c>.</remarks>
     public static List<string>? MetinListesiVeyaNull(JsonNode? n) =>
         NullMi(n) ? null : MetinListesi(n);
 
@@ -294,7 +286,6 @@ internal static class JsonYardimci
     /// olan ve dizi-formlu düğümlerin öğeleri metin olarak eklenir, diğer nesne
     /// öğeleri <see cref="Deger"/> ile anahtarlarına yazılır. Boş düğüm → boş koşul.
     /// </summary>
-    /// <remarks>→ Python: <c>tanim.py::_kosul</c>.</remarks>
     public static Kosul Kosul(JsonNode? n)
     {
         var d = new Kosul();
